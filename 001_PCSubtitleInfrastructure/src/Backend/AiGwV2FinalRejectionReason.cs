@@ -1,0 +1,13 @@
+using System.Text.Json;
+
+namespace PCSubtitle.Infrastructure.Backend;
+
+/// <summary>
+/// None means the final result was accepted.
+/// </summary>
+internal enum AiGwV2FinalRejectionReason
+{
+    None,
+    Missing,
+    InvalidType,
+}

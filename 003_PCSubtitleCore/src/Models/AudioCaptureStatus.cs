@@ -1,0 +1,11 @@
+namespace PCSubtitle.Core.Models;
+
+/// <summary>
+/// Defaults describe a healthy input without silence substitution and no local session.
+/// </summary>
+public sealed record AudioCaptureStatus(
+    AudioCaptureState State,
+    string MessageKey,
+    string? LocalSessionId = null,
+    AudioInputHealthState InputHealth = AudioInputHealthState.Healthy,
+    bool UsingSilenceSubstitution = false);

@@ -1,0 +1,90 @@
+using System;
+
+namespace PCSubtitle.Core.Models;
+
+/// <summary>
+/// The PC->subtitle service audio PCM format. Fields are <b>mandatory</b> (PC-B1):
+/// every <see cref="BackendSessionOptions"/> must carry an explicit, self-consistent
+/// format so the 16 kHz / mono / little-endian int16 contract is asserted rather than
+/// assumed.
+/// </summary>
+public sealed record AudioStreamFormat(
+    int SampleRate,
+    int ChannelCount,
+    int BitsPerSample,
+    string Encoding);
+
+/// <summary>
+/// Positional record, so equality compares every field, including the nested AudioFormat record by
+/// value.
+/// </summary>
+public sealed record BackendSessionOptions(
+    string DeviceId,
+    string SessionId,
+    string Engine,
+    string SourceLanguage,
+    string TargetLanguage,
+    bool TranslationEnabled,
+    AudioStreamFormat AudioFormat);
+
+/// <summary>
+/// The Timestamp primary-constructor parameter seeds all four stage timestamps below, so an event
+/// built without setting them reports every stage at that one instant.
+/// </summary>
+public sealed record BackendSubtitleEvent(
+    BackendSubtitleKind Kind,
+    string Text,
+    bool IsFinal,
+    long? Sequence,
+    DateTimeOffset Timestamp)
+{
+    /// <summary>
+    /// PCBD1-S2 (D2): app-local monotonic identity for this projected event. Assigned
+    /// at the backend->application projection boundary and never supplied by the
+    /// service. 0 until stamped.
+    /// </summary>
+    public long LocalEventSequence { get; init; }
+
+    /// <summary>
+    /// PCBD1-S2 (D2): cumulative diagnostic event count, separate from both protocol
+    /// <see cref="Sequence"/> and <see cref="LocalEventSequence"/>. 0 until stamped.
+    /// </summary>
+    public long DiagnosticSequence { get; init; }
+
+    /// <summary>
+    /// PCBD1-S2 (D4/D8): hex correlation hash of a well-formed protocol event's
+    /// identity tuple (kind/text/final/seq/ts), for the compare reporter. Never a raw
+    /// tuple, and never a protocol identity.
+    /// </summary>
+    public string ProtocolCorrelationHash { get; init; }
+
+    /// <summary>
+    /// PCEN2-WP1B / D3 (PCEN2-D4, approved): source text captured
+    /// <b>explicitly</b> by the backend projector for translation requests. This
+    /// is NOT "whatever source happened to be rendered" - see
+    /// <c>BackendStateProjector.BuildEventFromState</c> for the exact rule.
+    /// </summary>
+    public string TranslationSourceText { get; init; }
+
+    /// <summary>
+    /// The initializer runs only at construction; a with-expression that changes Timestamp leaves
+    /// these stage times at the old value.
+    /// </summary>
+    public DateTimeOffset ProtocolReceivedAt { get; init; } = Timestamp;
+
+    public DateTimeOffset ParsedAt { get; init; } = Timestamp;
+
+    public DateTimeOffset StateReceivedAt { get; init; } = Timestamp;
+
+    /// <summary>
+    /// Setting one stage time in an object initializer leaves the others equal to Timestamp, so the
+    /// gap between two unset stages reads as zero.
+    /// </summary>
+    public DateTimeOffset PacerEnqueuedAt { get; init; } = Timestamp;
+
+    /// <summary>
+    /// EW-1: true only when this raw tick is a protocol-final source kind or a translation on
+    /// the release path. Must NOT be derived from SubtitleRenderPolicy.
+    /// </summary>
+    public bool IsFinalPresentationStage { get; init; }
+}

@@ -1,0 +1,50 @@
+namespace PCSubtitle.Core.Subtitles;
+
+/// <summary>
+/// Holds at most one pending partial update; a newer offer replaces the older one, so only the
+/// latest partial text is ever applied.
+/// </summary>
+public sealed class OriginalPartialUiSlot
+{
+    private SubtitleBarPresentationUpdate? _latest;
+
+    public int PendingCount => _latest is null ? 0 : 1;
+
+    public SubtitleBarPresentationUpdate? Peek()
+    {
+        return _latest;
+    }
+
+    /// <summary>
+    /// Returns true when an unapplied update was overwritten. Final updates and other modes or
+    /// writers are rejected with ArgumentException.
+    /// </summary>
+    public bool Offer(SubtitleBarPresentationUpdate update)
+    {
+        ArgumentNullException.ThrowIfNull(update);
+        if (update.Mode != SubtitleBarPresentationMode.OriginalOnly
+            || update.Writer != SubtitleBarWriter.LiveOriginal
+            || update.IsFinal)
+        {
+            throw new ArgumentException(
+                "Only original-only partial updates can enter this slot.",
+                nameof(update));
+        }
+
+        var replacedPending = _latest is not null;
+        _latest = update;
+        return replacedPending;
+    }
+
+    public SubtitleBarPresentationUpdate? Take()
+    {
+        var update = _latest;
+        _latest = null;
+        return update;
+    }
+
+    public SubtitleBarPresentationUpdate? Clear()
+    {
+        return Take();
+    }
+}
