@@ -9,7 +9,7 @@ public static class AudioCallbackHealthPolicy
     /// callback in the current generation.
     /// </summary>
     public static bool ShouldRecoverFromNoSamples(AudioSourceKind sourceKind, bool generationReceivedCallback)
-        => sourceKind == AudioSourceKind.CaptureInput && generationReceivedCallback;
+        => sourceKind == AudioSourceKind.Microphone && generationReceivedCallback;
 }
 
 public sealed class AudioCaptureStateMachine
@@ -19,7 +19,7 @@ public sealed class AudioCaptureStateMachine
     public bool TryStart()
     {
         // A start request is refused only while starting or capturing. A start is allowed from
-        // Stopped, Paused, DeviceLost or Faulted.
+        // Stopped, Paused, DeviceUnavailable or Faulted.
         if (State is AudioCaptureState.Starting or AudioCaptureState.Capturing) return false;
         State = AudioCaptureState.Starting; return true;
     }
@@ -35,7 +35,7 @@ public sealed class AudioCaptureStateMachine
     /// changed.
     /// </summary>
     public bool TryStop() { if (State == AudioCaptureState.Stopped) return false; State = AudioCaptureState.Stopped; return true; }
-    public void MarkDeviceLost() => State = AudioCaptureState.DeviceLost;
+    public void MarkDeviceLost() => State = AudioCaptureState.DeviceUnavailable;
     public void MarkFaulted() => State = AudioCaptureState.Faulted;
 }
 

@@ -7,5 +7,5 @@ public sealed record AudioCaptureStatus(
     AudioCaptureState State,
     string MessageKey,
     string? LocalSessionId = null,
-    AudioInputHealthState InputHealth = AudioInputHealthState.Healthy,
+    AudioInputHealthState InputHealth = AudioInputHealthState.Ok,
     bool UsingSilenceSubstitution = false);

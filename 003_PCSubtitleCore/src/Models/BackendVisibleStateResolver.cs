@@ -7,7 +7,7 @@ namespace PCSubtitle.Core.Models;
 /// <para>
 /// A locally paused card always shows
 /// <see cref="BackendSessionState.Paused"/> regardless of the backend state or
-/// whether audio is still being captured. <c>Active</c> and <c>ActiveCapturing</c>
+/// whether audio is still being captured. <c>Recognizing</c> and <c>ActiveCapturing</c>
 /// are presented as <see cref="BackendSessionState.ActiveCapturing"/> while audio
 /// is capturing, and as <see cref="BackendSessionState.Finalizing"/> when audio
 /// stops; every other backend state is passed through unchanged. A subtitle event is
@@ -32,7 +32,7 @@ public static class BackendVisibleStateResolver
         // capturing.
         return backendState switch
         {
-            BackendSessionState.Active or BackendSessionState.ActiveCapturing => isAudioCapturing
+            BackendSessionState.Recognizing or BackendSessionState.ActiveCapturing => isAudioCapturing
                 ? BackendSessionState.ActiveCapturing
                 : BackendSessionState.Finalizing,
             _ => backendState

@@ -95,7 +95,7 @@ public static class SettingsValidator
                 : SubtitleWidthPreset.Medium;
         var position = Enum.IsDefined(appearance.PositionPreset)
             ? appearance.PositionPreset
-            : SubtitlePositionPreset.BottomCenter;
+            : SubtitlePositionPreset.Bottom;
         // Before schema 19 an exact 0.92 is treated as the old default and moved to 0.9; the
         // tolerance avoids relying on exact floating-point equality. Any other value is only
         // clamped to 0–1.
@@ -122,18 +122,21 @@ public static class SettingsValidator
                 TranslationLanguages,
                 "none"),
             TranslationEnabled = settings.TranslationEnabled && !string.Equals(
-                MigrateLanguage(settings.TranslationTargetLanguage, allowNone: true),
+                NormalizeValue(
+                    MigrateLanguage(settings.TranslationTargetLanguage, allowNone: true),
+                    TranslationLanguages,
+                    "none"),
                 "none",
                 StringComparison.Ordinal),
             SubtitleSourceMode = Enum.IsDefined(settings.SubtitleSourceMode)
                 ? settings.SubtitleSourceMode
-                : SubtitleSourceMode.System,
+                : SubtitleSourceMode.LocalAudio,
             SubtitleDisplayMode = Enum.IsDefined(settings.SubtitleDisplayMode)
                 ? settings.SubtitleDisplayMode
                 : SubtitleDisplayMode.OriginalAndTranslation,
             PresentationWindowMode = Enum.IsDefined(settings.PresentationWindowMode)
                 ? settings.PresentationWindowMode
-                : PresentationWindowMode.Windowed,
+                : PresentationWindowMode.SubtitleBar,
             AudioDeviceId = NormalizeAudioDevice(settings.AudioDeviceId),
             License = license,
             Appearance = appearance with
@@ -154,10 +157,10 @@ public static class SettingsValidator
                     : SubtitleDisplayMode.OriginalAndTranslation,
                 ReadingMode = Enum.IsDefined(interpretation.ReadingMode)
                     ? interpretation.ReadingMode
-                    : InterpretationReadingMode.StageOutput,
+                    : InterpretationReadingMode.LiveScroll,
                 MeetingRecordLayout = Enum.IsDefined(interpretation.MeetingRecordLayout)
                     ? interpretation.MeetingRecordLayout
-                    : MeetingRecordLayout.OriginalTranslation,
+                    : MeetingRecordLayout.SideBySide,
                 BackgroundColor = NormalizeColor(interpretation.BackgroundColor, "#10233D"),
                 BackgroundOpacity = interpretationOpacity,
                 SizePreset = Enum.IsDefined(interpretation.SizePreset)
@@ -165,10 +168,10 @@ public static class SettingsValidator
                     : SubtitleSizePreset.Medium,
                 HistoryDensity = Enum.IsDefined(interpretation.HistoryDensity)
                     ? interpretation.HistoryDensity
-                    : InterpretationHistoryDensity.Standard,
+                    : InterpretationHistoryDensity.Comfortable,
                 ColorTheme = Enum.IsDefined(interpretation.ColorTheme)
                     ? interpretation.ColorTheme
-                    : InterpretationColorTheme.DarkBlue,
+                    : InterpretationColorTheme.BlueGold,
                 Left = NormalizeFinite(interpretation.Left),
                 Top = NormalizeFinite(interpretation.Top),
                 Width = NormalizeDimension(interpretation.Width, 640, 7_680),
@@ -191,13 +194,13 @@ public static class SettingsValidator
                 LogoFileName = NormalizeLogoFileName(branding.LogoFileName),
                 WatermarkStrength = Enum.IsDefined(branding.WatermarkStrength)
                     ? branding.WatermarkStrength
-                    : WatermarkStrength.Medium,
+                    : WatermarkStrength.Standard,
                 IsBackgroundImageEnabled = branding.IsBackgroundImageEnabled &&
                     NormalizeBackgroundImageFileName(branding.BackgroundImageFileName) is not null,
                 BackgroundImageFileName = NormalizeBackgroundImageFileName(branding.BackgroundImageFileName),
                 BackgroundImageStrength = Enum.IsDefined(branding.BackgroundImageStrength)
                     ? branding.BackgroundImageStrength
-                    : BackgroundImageStrength.Medium
+                    : BackgroundImageStrength.Standard
             }
         };
     }
@@ -259,7 +262,7 @@ public static class SettingsValidator
             : null;
 
     private static string NormalizeRecognitionServerHost(string? value)
-        => RecognitionEndpoint.ValidateHost(value, out var normalized) == EndpointValidationResult.Valid
+        => RecognitionEndpoint.ValidateHost(value, out var normalized) == RecognitionHostValidationError.None
             ? normalized
             : "";
 

@@ -22,6 +22,8 @@ public sealed class InterpretationDisplayComposer
         // found as the first ID not seen before. Updates to existing entries yield none.
         var before = _transcript.Entries.Select(entry => entry.SequenceId).ToHashSet();
         _transcript.Push(value);
+        // The buffer may have dropped its oldest entry, so groups are pruned before Build.
+        PruneMissingEntries();
         var entry = _transcript.Entries.FirstOrDefault(candidate => !before.Contains(candidate.SequenceId));
         var historyChanged = false;
         // The entry is placed only once. An ID pruned earlier and seen again is treated as new.
@@ -51,7 +53,6 @@ public sealed class InterpretationDisplayComposer
             _current.EntryIds.Add(entry.SequenceId);
         }
 
-        PruneMissingEntries();
         return Snapshot(historyChanged);
     }
 

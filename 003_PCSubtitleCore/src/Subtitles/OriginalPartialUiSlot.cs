@@ -1,3 +1,5 @@
+using PCSubtitle.Core.Models;
+
 namespace PCSubtitle.Core.Subtitles;
 
 /// <summary>
@@ -22,8 +24,8 @@ public sealed class OriginalPartialUiSlot
     public bool Offer(SubtitleBarPresentationUpdate update)
     {
         ArgumentNullException.ThrowIfNull(update);
-        if (update.Mode != SubtitleBarPresentationMode.OriginalOnly
-            || update.Writer != SubtitleBarWriter.LiveOriginal
+        if (update.Mode != SubtitleDisplayMode.OriginalOnly
+            || update.Writer != SubtitleBarWriter.AsrOriginal
             || update.IsFinal)
         {
             throw new ArgumentException(

@@ -202,7 +202,7 @@ public sealed class SubtitleBarDisplayState
         _current.Snapshot = _current.Snapshot with
         {
             Lifecycle = _current.Snapshot.TranslationSnapshot.Length > 0
-                ? SubtitleBarGroupLifecycle.Paired : SubtitleBarGroupLifecycle.OriginalOnly,
+                ? SubtitleBarGroupLifecycle.Paired : SubtitleBarGroupLifecycle.Collecting,
             Version = ++_version,
             VisualNodeCreated = true
         };
@@ -369,7 +369,7 @@ public sealed class SubtitleBarDisplayState
     private SubtitleSnapshotRelation ApplyEvent(GroupState target, BackendSubtitleEvent value)
     {
         var snapshot = target.Snapshot;
-        if (snapshot.Lifecycle is SubtitleBarGroupLifecycle.Retiring or SubtitleBarGroupLifecycle.Retired)
+        if (snapshot.Lifecycle is SubtitleBarGroupLifecycle.Exiting or SubtitleBarGroupLifecycle.Retired)
         {
             _retiredGroupUpdateRejected++;
             return SubtitleSnapshotRelation.Identical;

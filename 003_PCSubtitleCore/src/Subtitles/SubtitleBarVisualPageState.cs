@@ -93,7 +93,7 @@ public sealed class SubtitleBarVisualPageState
         _entryAnimationTriggered++;
         return CreateUpdate(page.Snapshot, first.SourceEvent, completedAt, SubtitleBarPageMutation.ReplacePage, page.OriginalText, page.TranslationText, true, "pending_page_promoted");
     }
-    public SubtitleBarDiagnosticSnapshot Snapshot(DateTimeOffset now) => new(_emptyUpdateIgnored,_duplicateSnapshotIgnored,_partialReplacedInPlace,_visualNodeCreated,_coalescingQueueDepth,_stalePartialDropped,0,0,0,0,0,0,0,_entryAnimationTriggered,_exitAnimationTriggered,0,0,_rawEducationWas,_uiEducationWas,_rawMissingPunctuationSpace,_uiMissingPunctuationSpace,false)
+    public SubtitleBarDiagnosticSnapshot Snapshot(DateTimeOffset now) => new(_emptyUpdateIgnored,_duplicateSnapshotIgnored,_partialReplacedInPlace,_visualNodeCreated,0,_stalePartialDropped,0,0,0,0,0,0,0,_entryAnimationTriggered,_exitAnimationTriggered,_coalescingQueueDepth,0,_rawEducationWas,_uiEducationWas,_rawMissingPunctuationSpace,_uiMissingPunctuationSpace,false)
     {
         DisplayOriginalNotEqualTransSrcTotal=0,DisplayTranslationNotEqualTransDstTotal=0,TransPairRejectedWrongGroupTotal=_transPairRejectedWrongGroupTotal,RetiredGroupUpdateRejected=_retiredGroupUpdateRejected,RetiredGroupResurrectionTotal=0,TranslationReturnAfterExitTotal=_translationReturnAfterExitTotal,PendingGroupReplacedTotal=_pendingGroupReplacedTotal,
         PendingOldestAgeMilliseconds=_pendingSinceTicks==0?0:Math.Max(0,(now.UtcTicks-_pendingSinceTicks)/TimeSpan.TicksPerMillisecond),StablePrefixRegressionTotal=0,LargePartialWholeReplaceTotal=0,MiddleRewriteOutsideUnstableTailTotal=0
@@ -146,7 +146,7 @@ public sealed class SubtitleBarVisualPageState
         var original = Join(_currentPage.OriginalText,text);
         // For a partial, only the text already on the page counts as stable. Page "Hello" (5) plus
         // partial "wor" gives a stable length of 5. As a final, it gives the whole joined length.
-        var snapshot = Snapshot(_currentPage, _currentPage.PairedSegments.Count == 0 && _currentPage.Snapshot.FirstVisibleAt is null) with {OriginalSnapshot=original,TranslationSnapshot=_currentPage.TranslationText,OriginalFinal=value.IsFinal}; snapshot.OriginalStablePrefixLength=value.IsFinal?original.Length:_currentPage.OriginalText.Length; snapshot.DisplayHash=Hash(original+"\u001F"+_currentPage.TranslationText); snapshot.Version=++_version;
+        var snapshot = Snapshot(_currentPage, _currentPage.PairedSegments.Count == 0 && _currentPage.Snapshot.FirstVisibleAt is null) with {OriginalSnapshot=original,TranslationSnapshot=_currentPage.TranslationText,OriginalFinal=value.IsFinal,OriginalStablePrefixLength=value.IsFinal?original.Length:_currentPage.OriginalText.Length,DisplayHash=Hash(original+"\u001F"+_currentPage.TranslationText),Version=++_version};
         _currentPage.Snapshot=snapshot; _latestAcceptedSequence=Math.Max(_latestAcceptedSequence,value.DiagnosticSequence);_latestCurrentPageSequence=Math.Max(_latestCurrentPageSequence,value.DiagnosticSequence);_blockedReason="None";
         // Only the first node created by this instance counts as created. Later tail updates count
         // as in-place replacements.
@@ -226,7 +226,7 @@ public sealed class SubtitleBarVisualPageState
     /// Page ids run visual-page-1, visual-page-2 and so on. The empty page's hash is over the
     /// separator alone, which matches what Snapshot computes for empty texts.
     /// </summary>
-    private VisualPage CreatePage() { var id=$"visual-page-{++_pageNumber}";return new VisualPage(new SubtitleBarGroupSnapshot(id,string.Empty,string.Empty,false,0,Hash("\u001F"),false,false,++_version)); }
+    private VisualPage CreatePage() { var id=$"visual-page-{++_pageNumber}";return new VisualPage(new SubtitleBarGroupSnapshot(id,string.Empty,string.Empty,false,false,Hash("\u001F"),false,false,++_version)); }
     /// <summary>
     /// Only the leading run of final segments counts as stable. For a page with final "Hi", final
     /// "there" and partial "you", the stable prefix is "Hi there": 8 characters if a space is

@@ -203,8 +203,8 @@ public sealed class SubtitlePresentationPacer
             {
                 Text = _displayed,
                 IsFinal = false,
+                IsFinalPresentationStage = stageComplete && active.Event.IsFinal,
             };
-            output.IsFinalPresentationStage = stageComplete && active.Event.IsFinal;
             if (stageComplete)
             {
                 if (active.Event.IsFinal)
