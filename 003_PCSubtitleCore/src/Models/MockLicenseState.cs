@@ -9,4 +9,5 @@ public enum MockLicenseState
     Activated,
     Failed,
     Expired,
+    WrongDevice,
 }
