@@ -1429,7 +1429,7 @@ public partial class App : System.Windows.Application
                     return;
                 }
                 _userPaused = false;
-                _logger.Information("recognition.started", $"Device={device.Kind}");
+                _logger.Information("recognition.started", $"Device={device.SourceKind}");
             }
             catch (OperationCanceledException) when (cancellationSource.IsCancellationRequested)
             {

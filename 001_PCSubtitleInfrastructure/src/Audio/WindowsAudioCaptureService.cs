@@ -98,6 +98,45 @@ public sealed class WindowsAudioCaptureService : IAudioCaptureService, IAsyncDis
         return Task.FromResult<IReadOnlyList<AudioDeviceDescriptor>>(devices);
     }
 
+    /// <summary>
+    /// Checks, before recognition starts, that the endpoint the device stands for is active,
+    /// belongs to its source and has a mix format the converter reads. Nothing is opened for
+    /// capture; any failure is an AudioCaptureStartupException.
+    /// </summary>
+    public Task BeginFormatDiscoveryAsync(AudioDeviceDescriptor device, CancellationToken cancellationToken = default)
+    {
+        ObjectDisposedException.ThrowIf(_disposed, this);
+        cancellationToken.ThrowIfCancellationRequested();
+        var selection = ToSelection(device);
+        if (selection.FollowSystemDefault)
+        {
+            selection = ResolveCurrentDefaultSelection(selection.SourceKind)
+                ?? throw new AudioCaptureStartupException("No default audio endpoint is active.");
+        }
+        try
+        {
+            using var endpoint = _enumerator.GetDevice(selection.DeviceId!);
+            if (endpoint.State != DeviceState.Active || !MatchesSource(endpoint.DataFlow, selection.SourceKind))
+            {
+                throw new AudioCaptureStartupException("The audio endpoint is unavailable or belongs to another source type.");
+            }
+            using var client = endpoint.CreateAudioClient();
+            var format = MapFormat(client.MixFormat);
+            _ = new AudioFormatConverter(format);
+            TryLogDiagnosticInformation(
+                "audio.format_discovered",
+                $"Source={selection.SourceKind};SampleRate={format.SampleRate};Channels={format.Channels};BitsPerSample={format.BitsPerSample};Encoding={format.Encoding}.");
+        }
+        catch (Exception exception) when (exception is not (AudioCaptureStartupException or OutOfMemoryException))
+        {
+            throw new AudioCaptureStartupException("The audio endpoint or its format cannot be used for capture.", exception);
+        }
+        return Task.CompletedTask;
+    }
+
+    public Task StartAsync(AudioDeviceDescriptor device, CancellationToken cancellationToken = default) =>
+        StartAsync(ToSelection(device), cancellationToken);
+
     public async Task StartAsync(AudioDeviceSelection selection, CancellationToken cancellationToken = default)
     {
         await _lifecycleGate.WaitAsync(cancellationToken).ConfigureAwait(false);
@@ -110,6 +149,13 @@ public sealed class WindowsAudioCaptureService : IAudioCaptureService, IAsyncDis
                     AudioCaptureState.Faulted,
                     "AudioStatusReleasePending");
                 throw new AudioCaptureResourceBusyException();
+            }
+            // A selection that follows the default carries no device ID, so it is resolved to
+            // the current default endpoint first.
+            if (selection.FollowSystemDefault)
+            {
+                selection = ResolveCurrentDefaultSelection(selection.SourceKind)
+                    ?? throw new AudioCaptureStartupException("No default audio endpoint is active.");
             }
 
             // Starting again with an equal selection while already starting or capturing does
@@ -279,6 +325,10 @@ public sealed class WindowsAudioCaptureService : IAudioCaptureService, IAsyncDis
                 return false;
             }
             var monitorSelection = selection ?? _selection;
+            if (monitorSelection?.FollowSystemDefault == true)
+            {
+                monitorSelection = ResolveCurrentDefaultSelection(monitorSelection.SourceKind);
+            }
             if (monitorSelection is null)
             {
                 return false;
@@ -1005,7 +1055,7 @@ public sealed class WindowsAudioCaptureService : IAudioCaptureService, IAsyncDis
         }
         using var device = endpoint;
         return device.State == DeviceState.Active
-            ? new AudioDeviceSelection(sourceKind, device.ID, followSystemDefault: true)
+            ? new AudioDeviceSelection(sourceKind, device.ID, FollowSystemDefault: true)
             : null;
     }
 
@@ -1360,6 +1410,15 @@ public sealed class WindowsAudioCaptureService : IAudioCaptureService, IAsyncDis
             usingSilenceSubstitution);
         StatusChanged?.Invoke(this, Status);
     }
+
+    /// <summary>
+    /// A descriptor with an empty ID (DefaultMicrophone, DefaultSystemLoopback) follows the system
+    /// default; any other names one endpoint.
+    /// </summary>
+    private static AudioDeviceSelection ToSelection(AudioDeviceDescriptor device) =>
+        string.IsNullOrEmpty(device.Id)
+            ? new AudioDeviceSelection(device.SourceKind, null, FollowSystemDefault: true)
+            : new AudioDeviceSelection(device.SourceKind, device.Id);
 
     private static bool MatchesSource(DataFlow flow, AudioSourceKind source) =>
         source == AudioSourceKind.SystemOutputLoopback ? flow == DataFlow.Render : flow == DataFlow.Capture;
