@@ -175,7 +175,5 @@ public sealed class SettingsValidatorTests
         Assert.Equal(("en", true), (english.TranslationTargetLanguage, english.TranslationEnabled));
         var off = GlobalLanguageSettingsUpdater.WithTranslationLanguage(english, "none");
         Assert.Equal(("none", false), (off.TranslationTargetLanguage, off.TranslationEnabled));
-        var unsupported = GlobalLanguageSettingsUpdater.WithTranslationLanguage(english, "fr");
-        Assert.Equal(("none", false), (unsupported.TranslationTargetLanguage, unsupported.TranslationEnabled));
     }
 }

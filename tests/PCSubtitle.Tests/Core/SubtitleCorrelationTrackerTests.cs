@@ -1,7 +1,7 @@
-namespace PCSubtitle.Tests.Core;
-
 using PCSubtitle.Core.Subtitles;
-using static SubtitleEvents;
+using static PCSubtitle.Tests.Core.SubtitleEvents;
+
+namespace PCSubtitle.Tests.Core;
 
 public sealed class SubtitleCorrelationTrackerTests
 {

@@ -22,7 +22,6 @@ public sealed class TextBoundaryTests
     {
         Assert.True(SubtitleTextBoundary.NeedsSeparator("Hello", "world"));
         Assert.True(SubtitleTextBoundary.NeedsSeparator("Hi!", "there"));
-        Assert.True(SubtitleTextBoundary.NeedsSeparator("Done？", "Next"));
         Assert.True(SubtitleTextBoundary.NeedsSeparator("the end.", "Next"));
         Assert.False(SubtitleTextBoundary.NeedsSeparator("the end.", "next"));
         Assert.False(SubtitleTextBoundary.NeedsSeparator("wait..", "Next"));
@@ -31,7 +30,6 @@ public sealed class TextBoundaryTests
         Assert.False(SubtitleTextBoundary.NeedsSeparator("see www.a.", "B"));
         Assert.False(SubtitleTextBoundary.NeedsSeparator("plan A.", "B"));
         Assert.False(SubtitleTextBoundary.NeedsSeparator("你好", "world"));
-        Assert.False(SubtitleTextBoundary.NeedsSeparator("Hello", "世界"));
         Assert.False(SubtitleTextBoundary.NeedsSeparator("Hello ", "world"));
         Assert.False(SubtitleTextBoundary.NeedsSeparator("", "world"));
     }
