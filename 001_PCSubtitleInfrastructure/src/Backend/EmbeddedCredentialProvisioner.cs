@@ -7,7 +7,7 @@ namespace PCSubtitle.Infrastructure.Backend;
 /// </summary>
 public enum EmbeddedCredentialProvisioningResult
 {
-    Configured,
+    Stored,
     AlreadyConfigured,
     PayloadUnavailable,
 }

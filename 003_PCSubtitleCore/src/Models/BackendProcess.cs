@@ -25,7 +25,14 @@ public sealed record BackendSessionOptions(
     string SourceLanguage,
     string TargetLanguage,
     bool TranslationEnabled,
-    AudioStreamFormat AudioFormat);
+    AudioStreamFormat AudioFormat)
+{
+    /// <summary>
+    /// Settings.RecognitionServerHost for a local recognition session; the remote transcript
+    /// session takes its server address from the lookup service instead.
+    /// </summary>
+    public string RecognitionServerHost { get; init; } = "";
+}
 
 /// <summary>
 /// The Timestamp primary-constructor parameter seeds all four stage timestamps below, so an event
