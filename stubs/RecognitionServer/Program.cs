@@ -8,10 +8,4 @@ using PCSubtitle.Stubs.RecognitionServer;
 var options = StandInOptions.Parse(args);
 await using var server = await StandInServer.StartAsync(options);
 Console.WriteLine($"Stand-in recognition server on ws://127.0.0.1:{server.Port} (Ctrl+C stops it).");
-var stopped = new TaskCompletionSource();
-Console.CancelKeyPress += (_, eventArgs) =>
-{
-    eventArgs.Cancel = true;
-    stopped.TrySetResult();
-};
-await stopped.Task;
+await server.WaitForShutdownAsync();

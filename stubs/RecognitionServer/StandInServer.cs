@@ -51,6 +51,11 @@ public sealed class StandInServer : IAsyncDisposable
         return server;
     }
 
+    /// <summary>
+    /// Completes when the host stops, on Ctrl+C or SIGTERM.
+    /// </summary>
+    public Task WaitForShutdownAsync() => _app.WaitForShutdownAsync();
+
     public async ValueTask DisposeAsync()
     {
         if (Interlocked.Exchange(ref _disposed, 1) != 0)
