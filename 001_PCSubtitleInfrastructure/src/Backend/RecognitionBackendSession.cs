@@ -34,6 +34,7 @@ public sealed class RecognitionBackendSession : IAsyncDisposable
     private long _localEventSequence;
     private int _started;
     private int _disposed;
+    private int _failed;
     private volatile bool _connected;
 
     public RecognitionBackendSession(
@@ -104,6 +105,8 @@ public sealed class RecognitionBackendSession : IAsyncDisposable
         {
             try
             {
+                // Frames already queued go out first, then the close, so the two never overlap.
+                await _sendLoop.WaitAsync(close.Token);
                 await _client.CloseAsync(close.Token);
             }
             catch (Exception exception) when (exception is WebSocketException or OperationCanceledException)
@@ -185,7 +188,7 @@ public sealed class RecognitionBackendSession : IAsyncDisposable
     private void Fail(string code, RecognitionBackendFailureKind kind, bool recoverable, Exception? exception)
     {
         // Only the first failure is reported; the other loop ends on the same broken socket.
-        if (!_connected)
+        if (Interlocked.Exchange(ref _failed, 1) != 0 || !_connected)
         {
             return;
         }
