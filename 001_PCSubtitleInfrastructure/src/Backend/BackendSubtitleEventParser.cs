@@ -1,6 +1,3 @@
-using System.Globalization;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using PCSubtitle.Core.Models;
 
@@ -80,12 +77,12 @@ internal sealed class BackendSubtitleEventParser
                 : _lastFinalOriginal;
         }
 
+        // ProtocolCorrelationHash stays unset: the App's SubtitleCorrelationTracker pairs originals
+        // with their translations by a shared id, which a per-event hash would split apart.
         return new BackendSubtitleEvent(kind, text, isFinal, sequence, timestamp)
         {
             TranslationSourceText = source,
-            ProtocolCorrelationHash = CorrelationHash(kindText, text, isFinal, sequence, unixMilliseconds),
             ProtocolReceivedAt = receivedAt,
-            IsFinalPresentationStage = isFinal,
         };
     }
 
@@ -148,13 +145,5 @@ internal sealed class BackendSubtitleEventParser
         {
             _originals.Remove(_originals.Keys.Min());
         }
-    }
-
-    private static string CorrelationHash(string kind, string text, bool isFinal, long? sequence, long? timestamp)
-    {
-        var identity = string.Join('\u001f', kind, text, isFinal ? "1" : "0",
-            sequence?.ToString(CultureInfo.InvariantCulture) ?? "",
-            timestamp?.ToString(CultureInfo.InvariantCulture) ?? "");
-        return Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(identity)))[..16];
     }
 }
