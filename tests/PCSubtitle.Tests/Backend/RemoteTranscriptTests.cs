@@ -43,11 +43,11 @@ public class RemoteTranscriptTests : IDisposable
             session.FailureReceived += (_, failure) => failures.Enqueue(failure);
             await using (session)
             {
-                await BackendTestSupport.WaitUntilAsync(() => subtitles.Any(s => s.Kind == BackendSubtitleKind.Translation));
+                await BackendTestSupport.WaitUntilAsync(() => subtitles.Any(s => s.Kind == BackendSubtitleKind.Translation)
+                    && subtitles.Any(s => s is { Kind: BackendSubtitleKind.Original, IsFinal: false }));
                 var translation = subtitles.First(s => s.Kind == BackendSubtitleKind.Translation);
                 Assert.Contains(translation.Text, new[] { "大家早上好", "预算已批准" });
                 Assert.Contains(translation.TranslationSourceText, new[] { "good morning everyone", "the budget is approved" });
-                Assert.Contains(subtitles, s => s is { Kind: BackendSubtitleKind.Original, IsFinal: false });
 
                 await session.CompleteAsync();
                 var countAtPause = subtitles.Count;
