@@ -4,6 +4,10 @@ using PCSubtitle.Core.Audio;
 using PCSubtitle.Core.Contracts;
 using PCSubtitle.Core.Models;
 using PCSubtitle.Infrastructure.Audio;
+using PCSubtitle.Infrastructure.Backend;
+using PCSubtitle.Stubs.RecognitionServer;
+using PCSubtitle.Tests.Backend;
+using static PCSubtitle.Tests.Backend.BackendTestSupport;
 
 namespace PCSubtitle.Tests.Audio;
 
@@ -75,10 +79,24 @@ public sealed class LocalCapturePipelineTests
     }
 
     [Fact]
-    public async Task StereoFloatToneArrivesAsOrderedMonoFramesWithSilenceInTheGap()
+    public async Task StereoFloatToneReachesTheBoundRecognitionSessionAsOrderedMonoFramesWithSilenceInTheGap()
     {
-        var sink = new RecordingSink();
+        await using var server = await StandInServer.StartAsync(
+            new StandInOptions(0, StandInOptions.AllLanguages, [], TimeSpan.Zero));
+        var settings = new AppSettings
+        {
+            RecognitionServerHost = $"ws://127.0.0.1:{server.Port}",
+            RecognitionLanguage = "zh",
+        };
         var diagnostics = new AudioUplinkDiagnostics();
+        var switchable = new SwitchablePcmFrameSink(diagnostics);
+        await using var session = CreateLocalSession(
+            new InMemoryRecognitionClientParameterStore { Value = SigningKey }, switchable);
+        var subtitles = new ConcurrentQueue<BackendSubtitleEvent>();
+        session.SubtitleReceived += (_, subtitle) => subtitles.Enqueue(subtitle);
+        await session.StartAsync(LocalOptions(settings), CancellationToken.None);
+        // Records the frames the pipeline hands on that the bound session accepted.
+        var sink = new RecordingSink(switchable);
 
         var level = await RunToneThroughCapturePathAsync(sink, diagnostics);
 
@@ -104,6 +122,13 @@ public sealed class LocalCapturePipelineTests
 
         var snapshot = diagnostics.Snapshot();
         Assert.Equal((5L, 2L, 0L), (snapshot.PacerRealFrames, snapshot.PacerSilenceFrames, snapshot.PacerAlive));
+
+        // The stand-in describes its first half second as received: frames 0 to 4, three of tone
+        // (-11 dBFS alone) and then the two of silence, which bring the level to -13 dBFS.
+        await WaitUntilAsync(() => !subtitles.IsEmpty);
+        var partial = Assert.Single(subtitles);
+        Assert.False(partial.IsFinal);
+        Assert.Equal("第1段：0.5秒音频，电平-13dBFS", partial.Text);
     }
 
     [Fact]
@@ -254,7 +279,11 @@ public sealed class LocalCapturePipelineTests
         return samples;
     }
 
-    private sealed class RecordingSink : ILocalPcmFrameSink
+    /// <summary>
+    /// Keeps every frame written to it, or, with a next sink, passes each frame on and keeps the
+    /// ones that sink accepted.
+    /// </summary>
+    private sealed class RecordingSink(ILocalPcmFrameSink? next = null) : ILocalPcmFrameSink
     {
         private readonly ConcurrentQueue<PcmAudioFrame> _frames = new();
 
@@ -262,6 +291,11 @@ public sealed class LocalCapturePipelineTests
 
         public bool TryWrite(PcmAudioFrame frame)
         {
+            if (next is not null && !next.TryWrite(frame))
+            {
+                return false;
+            }
+
             _frames.Enqueue(frame);
             return true;
         }
