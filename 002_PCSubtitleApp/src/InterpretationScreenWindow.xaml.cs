@@ -18,8 +18,8 @@ using PCSubtitle.Core.Subtitles;
 namespace PCSubtitle.App;
 
 /// <summary>
-/// The large interpretation screen: closed history groups above the current group, built from the
-/// paced subtitle events.
+/// The large interpretation screen. It shows either the live view (closed history groups above the
+/// current group) or the meeting record, both built from the paced subtitle events.
 /// </summary>
 public partial class InterpretationScreenWindow : Window
 {
@@ -33,6 +33,8 @@ public partial class InterpretationScreenWindow : Window
     private static readonly Size LargeSize = new(1600, 900);
 
     private readonly InterpretationDisplayComposer _composer = new();
+    private readonly InterpretationMeetingRecordPartialStabilizer _stabilizer = new();
+    private readonly InterpretationMeetingRecordFollowState _follow = new();
     private readonly InterpretationWindowSizeState _sizeState = new();
     private readonly StableInterpretationTrack _originalTrack = new();
     private readonly StableInterpretationTrack _translationTrack = new();
@@ -41,6 +43,7 @@ public partial class InterpretationScreenWindow : Window
     private readonly DispatcherTimer _holdTimer = new();
     private readonly DispatcherTimer _controlsCollapseTimer = new() { Interval = TimeSpan.FromMilliseconds(1200) };
     private readonly Typeface _typeface = SubtitleTypography.Typeface();
+    private readonly List<MeetingRecordParagraphView> _paragraphViews = [];
     private AppSettings _settings = new();
     private InterpretationDisplayChange _shown = new([], null, false);
     private InterpretationDisplayChange? _pendingChange;
@@ -53,11 +56,16 @@ public partial class InterpretationScreenWindow : Window
     private bool _meetingUiPreview;
     private bool _settingsApplied;
     private bool _applyingGeometry;
+    private bool _paragraphsSideBySide;
     private bool _renderingHooked;
     private bool _historyMotionActive;
     private double _historyMotionFrom;
     private double _historyMotionDuration;
     private long _historyMotionStarted;
+    private bool _recordMotionActive;
+    private double _recordMotionFrom;
+    private double _recordMotionTarget;
+    private long _recordMotionStarted;
 
     public InterpretationScreenWindow()
     {
@@ -96,6 +104,9 @@ public partial class InterpretationScreenWindow : Window
             ? Visibility.Visible
             : Visibility.Collapsed;
         ApplyBranding(settings.Branding);
+        var meetingRecord = screen.ReadingMode == InterpretationReadingMode.MeetingRecord;
+        LiveView.Visibility = meetingRecord ? Visibility.Collapsed : Visibility.Visible;
+        MeetingRecordView.Visibility = meetingRecord ? Visibility.Visible : Visibility.Collapsed;
 
         if (!_settingsApplied)
         {
@@ -111,23 +122,30 @@ public partial class InterpretationScreenWindow : Window
         }
         _settingsApplied = true;
 
-        // Size, mode and theme all change the drawn rows, so the view is laid out again.
+        // Size, mode and theme all change the drawn rows, so both views are laid out again.
         _originalTrack.InvalidateLayout();
         _translationTrack.InvalidateLayout();
         _renderedHistory = null;
+        _paragraphViews.Clear();
+        MeetingRecordPanel.Children.Clear();
         RenderLive(historyGrew: false);
+        RenderMeetingRecord(addedEntry: false);
         RefreshControls();
         RefreshBackendState();
     }
 
     /// <summary>
     /// Takes one paced event: the composer places it in the current group or closes that group
-    /// into history.
+    /// into history, and the meeting record is rebuilt from the same transcript.
     /// </summary>
     public void UpdateSubtitle(BackendSubtitleEvent subtitleEvent)
     {
         VerifyAccess();
+        var entries = _composer.TranscriptEntries;
+        var lastSequence = entries.Count > 0 ? entries[^1].SequenceId : 0;
         Present(_composer.Push(subtitleEvent, FitsCurrentGroup));
+        entries = _composer.TranscriptEntries;
+        RenderMeetingRecord(entries.Count > 0 && entries[^1].SequenceId != lastSequence);
     }
 
     public void UpdateBackendState(BackendSessionState state)
@@ -161,6 +179,7 @@ public partial class InterpretationScreenWindow : Window
     {
         RefreshControls();
         RefreshBackendState();
+        RefreshReturnToLatest();
     }
 
     public void ClearAllSubtitles()
@@ -168,7 +187,10 @@ public partial class InterpretationScreenWindow : Window
         _holdTimer.Stop();
         _pendingChange = null;
         _readyGroupSequence = null;
+        _stabilizer.Clear();
+        _follow.Clear();
         Present(_composer.Clear());
+        RenderMeetingRecord(addedEntry: false);
     }
 
     public void SelectRemoteMeeting(string title, bool uiPreview)
@@ -198,6 +220,7 @@ public partial class InterpretationScreenWindow : Window
         _pendingChange = null;
         _readyGroupSequence = null;
         Present(_composer.ClearTransient());
+        RenderMeetingRecord(addedEntry: false);
     }
 
     /// <summary>
@@ -310,6 +333,7 @@ public partial class InterpretationScreenWindow : Window
 
     private void RenderLive(bool historyGrew)
     {
+        if (LiveView.Visibility != Visibility.Visible) return;
         var (showOriginal, showTranslation) = ShownSides();
         var width = ContentWidth();
         var screen = _settings.InterpretationScreen;
@@ -416,6 +440,106 @@ public partial class InterpretationScreenWindow : Window
         return brush;
     }
 
+    /// <summary>
+    /// Draws the meeting record: paragraphs with their time range, in the columns the layout
+    /// setting and the window width allow, following the newest paragraph unless the reader has
+    /// scrolled away.
+    /// </summary>
+    private void RenderMeetingRecord(bool addedEntry)
+    {
+        if (MeetingRecordView.Visibility != Visibility.Visible) return;
+        _follow.ObserveUpdate(addedEntry);
+        var paragraphs = InterpretationMeetingRecordParagraphComposer.Compose(
+            _stabilizer.Project(_composer.TranscriptEntries));
+        var screen = _settings.InterpretationScreen;
+        // With translation off only the original exists, whatever the layout asks for.
+        var translationOff = SubtitleDisplayPolicy.EffectiveInterpretationMode(_settings with
+        {
+            InterpretationScreen = screen with { SubtitleDisplayMode = SubtitleDisplayMode.TranslationOnly }
+        }) == SubtitleDisplayMode.OriginalOnly;
+        var showOriginal = translationOff || screen.MeetingRecordLayout != MeetingRecordLayout.TranslationOnly;
+        var showTranslation = !translationOff && screen.MeetingRecordLayout != MeetingRecordLayout.OriginalOnly;
+        var available = MeetingRecordView.ActualWidth > 0 ? MeetingRecordView.ActualWidth : Width - 96;
+        var sideBySide = showOriginal && showTranslation &&
+            InterpretationMeetingRecordLayout.UsesSideBySideColumns(available);
+        if (sideBySide != _paragraphsSideBySide)
+        {
+            _paragraphsSideBySide = sideBySide;
+            _paragraphViews.Clear();
+            MeetingRecordPanel.Children.Clear();
+        }
+        var (originalBrush, translationBrush) = ThemeBrushes(screen.ColorTheme);
+        var originalSize = InterpretationMeetingRecordMetrics.FontSize(screen.SizePreset);
+        var translationSize = InterpretationMeetingRecordMetrics.TranslationFontSize(screen.SizePreset);
+
+        for (var index = 0; index < paragraphs.Count; index++)
+        {
+            if (index == _paragraphViews.Count)
+            {
+                var view = new MeetingRecordParagraphView(sideBySide);
+                _paragraphViews.Add(view);
+                MeetingRecordPanel.Children.Add(view.Root);
+            }
+            var paragraph = paragraphs[index];
+            _paragraphViews[index].Update(
+                InterpretationMeetingRecordParagraphComposer.FormatTimeRange(
+                    paragraph.StartTimestamp.ToLocalTime(), paragraph.EndTimestamp.ToLocalTime()),
+                showOriginal ? paragraph.Original : "", paragraph.OriginalConfirmedLength,
+                showTranslation ? paragraph.Translation : "", paragraph.TranslationConfirmedLength,
+                originalSize, translationSize, originalBrush, translationBrush);
+        }
+        while (_paragraphViews.Count > paragraphs.Count)
+        {
+            _paragraphViews.RemoveAt(_paragraphViews.Count - 1);
+            MeetingRecordPanel.Children.RemoveAt(MeetingRecordPanel.Children.Count - 1);
+        }
+
+        if (_follow.IsFollowingLatest)
+        {
+            _recordMotionActive = false;
+            MeetingRecordScroller.UpdateLayout();
+            MeetingRecordScroller.ScrollToEnd();
+        }
+        RefreshReturnToLatest();
+    }
+
+    private void OnMeetingRecordMouseWheel(object sender, MouseWheelEventArgs e)
+    {
+        e.Handled = true;
+        if (e.Delta > 0)
+        {
+            // Scrolling up leaves the newest text; further notches build on the pending target.
+            _follow.PauseFollowing();
+            StartRecordMotion(InterpretationMeetingRecordScrollMotion.UpwardTarget(
+                MeetingRecordScroller.VerticalOffset, _recordMotionTarget, e.Delta, _recordMotionActive));
+        }
+        else
+        {
+            var origin = _recordMotionActive ? _recordMotionTarget : MeetingRecordScroller.VerticalOffset;
+            var target = Math.Min(MeetingRecordScroller.ScrollableHeight, origin - e.Delta);
+            StartRecordMotion(target);
+            // Reaching the bottom again returns to following the newest paragraph.
+            if (target >= MeetingRecordScroller.ScrollableHeight - 0.5) _follow.ReturnToLatest();
+        }
+        RefreshReturnToLatest();
+    }
+
+    private void OnReturnToLatestClick(object sender, RoutedEventArgs e)
+    {
+        _follow.ReturnToLatest();
+        StartRecordMotion(MeetingRecordScroller.ScrollableHeight);
+        RefreshReturnToLatest();
+    }
+
+    private void RefreshReturnToLatest()
+    {
+        ReturnToLatestButton.Visibility = _follow.IsFollowingLatest ? Visibility.Collapsed : Visibility.Visible;
+        ReturnToLatestButton.Content = _follow.PendingEntryCount > 0
+            ? string.Format(CultureInfo.CurrentCulture,
+                (string)FindResource("InterpretationRecordNewEntriesFormat"), _follow.PendingEntryCount)
+            : (string)FindResource("InterpretationRecordReturnToLatest");
+    }
+
     private void StartHistoryMotion(double distance)
     {
         // The history starts lower by the height of the group that just closed and eases up.
@@ -425,6 +549,15 @@ public partial class InterpretationScreenWindow : Window
         _historyMotionStarted = Stopwatch.GetTimestamp();
         _historyMotionActive = true;
         HistoryShift.Y = _historyMotionFrom;
+        HookRendering();
+    }
+
+    private void StartRecordMotion(double target)
+    {
+        _recordMotionFrom = MeetingRecordScroller.VerticalOffset;
+        _recordMotionTarget = target;
+        _recordMotionStarted = Stopwatch.GetTimestamp();
+        _recordMotionActive = true;
         HookRendering();
     }
 
@@ -444,7 +577,15 @@ public partial class InterpretationScreenWindow : Window
                 _historyMotionDuration);
             _historyMotionActive = elapsed < _historyMotionDuration;
         }
-        if (_historyMotionActive) return;
+        if (_recordMotionActive)
+        {
+            var elapsed = Stopwatch.GetElapsedTime(_recordMotionStarted).TotalMilliseconds;
+            MeetingRecordScroller.ScrollToVerticalOffset(InterpretationScrollMotion.OffsetAt(
+                _recordMotionFrom, _recordMotionTarget, elapsed,
+                InterpretationMeetingRecordScrollMotion.DurationMilliseconds));
+            _recordMotionActive = elapsed < InterpretationMeetingRecordScrollMotion.DurationMilliseconds;
+        }
+        if (_historyMotionActive || _recordMotionActive) return;
         CompositionTarget.Rendering -= OnRendering;
         _renderingHooked = false;
     }
@@ -638,7 +779,11 @@ public partial class InterpretationScreenWindow : Window
         }
         OnGeometryChanged(sender, e);
         _renderedHistory = null;
-        Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () => RenderLive(historyGrew: false));
+        Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () =>
+        {
+            RenderLive(historyGrew: false);
+            RenderMeetingRecord(addedEntry: false);
+        });
     }
 
     /// <summary>
@@ -761,5 +906,78 @@ public partial class InterpretationScreenWindow : Window
         }
         e.Cancel = true;
         Hide();
+    }
+
+    /// <summary>
+    /// One paragraph of the meeting record: its time range above the original and translation,
+    /// side by side or one under the other.
+    /// </summary>
+    private sealed class MeetingRecordParagraphView
+    {
+        private readonly TextBlock _time = new() { FontSize = 14, Foreground = Brushes.Gray, Margin = new Thickness(0, 0, 0, 6) };
+        private readonly TextBlock _original = new() { TextWrapping = TextWrapping.Wrap };
+        private readonly TextBlock _translation = new() { TextWrapping = TextWrapping.Wrap };
+
+        public MeetingRecordParagraphView(bool sideBySide)
+        {
+            var body = new Grid();
+            if (sideBySide)
+            {
+                body.ColumnDefinitions.Add(new ColumnDefinition());
+                body.ColumnDefinitions.Add(new ColumnDefinition());
+                _translation.Margin = new Thickness(32, 0, 0, 0);
+                Grid.SetColumn(_translation, 1);
+            }
+            else
+            {
+                body.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                body.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                _translation.Margin = new Thickness(0, 6, 0, 0);
+                Grid.SetRow(_translation, 1);
+            }
+            body.Children.Add(_original);
+            body.Children.Add(_translation);
+            var root = new StackPanel { Margin = new Thickness(0, 0, 0, 24) };
+            root.Children.Add(_time);
+            root.Children.Add(body);
+            Root = root;
+        }
+
+        private object? _shown;
+
+        public FrameworkElement Root { get; }
+
+        /// <summary>
+        /// A paragraph whose text, confirmation and look are unchanged is left as it is, so only
+        /// the paragraphs that grow are laid out again.
+        /// </summary>
+        public void Update(string timeRange, string original, int originalConfirmed,
+            string translation, int translationConfirmed, double originalSize,
+            double translationSize, Brush originalBrush, Brush translationBrush)
+        {
+            var shown = (timeRange, original, originalConfirmed, translation, translationConfirmed,
+                originalSize, translationSize, originalBrush, translationBrush);
+            if (shown.Equals(_shown)) return;
+            _shown = shown;
+            _time.Text = timeRange;
+            Fill(_original, original, originalConfirmed, originalSize, originalBrush);
+            Fill(_translation, translation, translationConfirmed, translationSize, translationBrush);
+        }
+
+        /// <summary>
+        /// Confirmed text is drawn in full colour and the rest dimmed, as on the live view.
+        /// </summary>
+        private static void Fill(TextBlock block, string text, int confirmed, double size, Brush brush)
+        {
+            block.Visibility = text.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
+            block.FontFamily = SubtitleTypography.FontFamily();
+            block.FontSize = size;
+            block.Inlines.Clear();
+            var split = Math.Clamp(confirmed, 0, text.Length);
+            var pending = brush.Clone();
+            pending.Opacity = 0.6;
+            block.Inlines.Add(new Run(text[..split]) { Foreground = brush });
+            block.Inlines.Add(new Run(text[split..]) { Foreground = pending });
+        }
     }
 }

@@ -109,6 +109,8 @@ public partial class SettingsWindow : Window
             BackgroundImageCheck.IsChecked = settings.Branding.IsBackgroundImageEnabled;
             SelectByNumber(BackgroundStrengthCombo, settings.Branding.BackgroundImageStrength);
             var screen = settings.InterpretationScreen;
+            SelectByNumber(ReadingModeCombo, screen.ReadingMode);
+            SelectByNumber(MeetingRecordLayoutCombo, screen.MeetingRecordLayout);
             SelectByNumber(InterpretationDisplayModeCombo, screen.SubtitleDisplayMode);
             SelectByNumber(InterpretationSizeCombo, screen.SizePreset);
             SelectByNumber(HistoryDensityCombo, screen.HistoryDensity);
@@ -427,6 +429,9 @@ public partial class SettingsWindow : Window
             },
             InterpretationScreen = _settings.InterpretationScreen with
             {
+                ReadingMode = SelectedNumber(ReadingModeCombo, _settings.InterpretationScreen.ReadingMode),
+                MeetingRecordLayout = SelectedNumber(MeetingRecordLayoutCombo,
+                    _settings.InterpretationScreen.MeetingRecordLayout),
                 SubtitleDisplayMode = SelectedNumber(InterpretationDisplayModeCombo,
                     _settings.InterpretationScreen.SubtitleDisplayMode),
                 SizePreset = SelectedNumber(InterpretationSizeCombo, _settings.InterpretationScreen.SizePreset),
