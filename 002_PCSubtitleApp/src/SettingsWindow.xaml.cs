@@ -101,6 +101,7 @@ public partial class SettingsWindow : Window
             SelectByNumber(SubtitleSizeCombo, settings.Appearance.SizePreset);
             SelectByNumber(SubtitleWidthCombo, settings.Appearance.WidthPreset);
             SelectByNumber(SubtitlePositionCombo, settings.Appearance.PositionPreset);
+            SetTextIfChanged(SubtitleBackgroundColorText, settings.Appearance.BackgroundColor);
             SubtitleOpacitySlider.Value = settings.Appearance.BackgroundOpacity;
             WatermarkCheck.IsChecked = settings.Branding.IsWatermarkEnabled;
             SubtitleBarWatermarkCheck.IsChecked = settings.Branding.IsSubtitleBarWatermarkEnabled;
@@ -115,6 +116,7 @@ public partial class SettingsWindow : Window
             SelectByNumber(InterpretationSizeCombo, screen.SizePreset);
             SelectByNumber(HistoryDensityCombo, screen.HistoryDensity);
             SelectByNumber(ColorThemeCombo, screen.ColorTheme);
+            SetTextIfChanged(InterpretationBackgroundColorText, screen.BackgroundColor);
             InterpretationOpacitySlider.Value = screen.BackgroundOpacity;
             InterpretationTopmostCheck.IsChecked = screen.IsTopmost;
             InterpretationLockedCheck.IsChecked = screen.IsLocked;
@@ -389,8 +391,8 @@ public partial class SettingsWindow : Window
     }
 
     /// <summary>
-    /// Builds the settings from the form. A server field holding an invalid address keeps the saved
-    /// one; the device id is kept while the default device is followed.
+    /// Builds the settings from the form. A server or colour field holding an invalid value keeps the
+    /// saved one; the device id is kept while the default device is followed.
     /// </summary>
     private AppSettings ReadSettings()
     {
@@ -415,6 +417,7 @@ public partial class SettingsWindow : Window
                 SizePreset = SelectedNumber(SubtitleSizeCombo, _settings.Appearance.SizePreset),
                 WidthPreset = SelectedNumber(SubtitleWidthCombo, _settings.Appearance.WidthPreset),
                 PositionPreset = SelectedNumber(SubtitlePositionCombo, _settings.Appearance.PositionPreset),
+                BackgroundColor = ColorValue(SubtitleBackgroundColorText, _settings.Appearance.BackgroundColor),
                 BackgroundOpacity = SubtitleOpacitySlider.Value
             },
             Branding = _settings.Branding with
@@ -437,11 +440,24 @@ public partial class SettingsWindow : Window
                 SizePreset = SelectedNumber(InterpretationSizeCombo, _settings.InterpretationScreen.SizePreset),
                 HistoryDensity = SelectedNumber(HistoryDensityCombo, _settings.InterpretationScreen.HistoryDensity),
                 ColorTheme = SelectedNumber(ColorThemeCombo, _settings.InterpretationScreen.ColorTheme),
+                BackgroundColor = ColorValue(InterpretationBackgroundColorText,
+                    _settings.InterpretationScreen.BackgroundColor),
                 BackgroundOpacity = InterpretationOpacitySlider.Value,
                 IsTopmost = InterpretationTopmostCheck.IsChecked == true,
                 IsLocked = InterpretationLockedCheck.IsChecked == true
             }
         };
+
+        // A colour is taken only in the #RRGGBB form the settings keep; anything else keeps the
+        // saved colour.
+        static string ColorValue(TextBox box, string saved)
+        {
+            var text = box.Text.Trim();
+            return text.Length == 7 && text[0] == '#' &&
+                int.TryParse(text.AsSpan(1), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out _)
+                ? text
+                : saved;
+        }
 
         static string ServerValue(TextBox box, string saved)
         {
