@@ -49,7 +49,8 @@ public partial class InterpretationScreenWindow : Window
     private InterpretationDisplayChange? _pendingChange;
     private IReadOnlyList<InterpretationDisplayGroup>? _renderedHistory;
     private long? _readyGroupSequence;
-    private long _readyTimestamp;
+    private DateTimeOffset _readyAt;
+    private DateTimeOffset _pendingAt;
     private BackendSessionState _backendState;
     private string? _backendMessageKey;
     private string? _selectedMeetingTitle;
@@ -73,13 +74,15 @@ public partial class InterpretationScreenWindow : Window
         _geometrySaveTimer.Tick += async (_, _) =>
         {
             _geometrySaveTimer.Stop();
+            // A switch to full screen while the save waited leaves the saved geometry as it was.
+            if (!_sizeState.CanPersistGeometry) return;
             await ((App)Application.Current).SaveInterpretationScreenGeometryAsync(
                 Left, Top, Width, Height, MonitorDeviceName(), false);
         };
         _holdTimer.Tick += (_, _) =>
         {
             _holdTimer.Stop();
-            if (_pendingChange is { } pending) Present(pending);
+            if (_pendingChange is { } pending) Present(pending, _pendingAt);
         };
         _controlsCollapseTimer.Tick += (_, _) =>
         {
@@ -143,7 +146,7 @@ public partial class InterpretationScreenWindow : Window
         VerifyAccess();
         var entries = _composer.TranscriptEntries;
         var lastSequence = entries.Count > 0 ? entries[^1].SequenceId : 0;
-        Present(_composer.Push(subtitleEvent, FitsCurrentGroup));
+        Present(_composer.Push(subtitleEvent, FitsCurrentGroup), subtitleEvent.Timestamp);
         entries = _composer.TranscriptEntries;
         RenderMeetingRecord(entries.Count > 0 && entries[^1].SequenceId != lastSequence);
     }
@@ -189,7 +192,7 @@ public partial class InterpretationScreenWindow : Window
         _readyGroupSequence = null;
         _stabilizer.Clear();
         _follow.Clear();
-        Present(_composer.Clear());
+        Present(_composer.Clear(), DateTimeOffset.Now);
         RenderMeetingRecord(addedEntry: false);
     }
 
@@ -219,16 +222,17 @@ public partial class InterpretationScreenWindow : Window
         _holdTimer.Stop();
         _pendingChange = null;
         _readyGroupSequence = null;
-        Present(_composer.ClearTransient());
+        Present(_composer.ClearTransient(), DateTimeOffset.Now);
         RenderMeetingRecord(addedEntry: false);
     }
 
     /// <summary>
     /// Shows a composer change. When it would replace a current group that has just become
     /// complete, the change waits until that group's reading hold has passed; a newer change
-    /// replaces the waiting one.
+    /// replaces the waiting one. Times are those of the subtitle events, so a caption that became
+    /// complete long ago is not held.
     /// </summary>
-    private void Present(InterpretationDisplayChange change)
+    private void Present(InterpretationDisplayChange change, DateTimeOffset at)
     {
         var shownCurrent = _shown.Current;
         if (shownCurrent is not null &&
@@ -236,11 +240,12 @@ public partial class InterpretationScreenWindow : Window
             _readyGroupSequence == shownCurrent.SequenceId)
         {
             var (originalLength, translationLength) = VisibleLengths(shownCurrent);
-            var elapsed = Stopwatch.GetElapsedTime(_readyTimestamp).TotalMilliseconds;
+            var elapsed = Math.Max(0, (DateTimeOffset.Now - _readyAt).TotalMilliseconds);
             if (!InterpretationReadingHoldPolicy.ShouldRelease(true, true,
                     originalLength, translationLength, elapsed))
             {
                 _pendingChange = change;
+                _pendingAt = at;
                 if (!_holdTimer.IsEnabled)
                 {
                     _holdTimer.Interval = TimeSpan.FromMilliseconds(Math.Max(1,
@@ -257,7 +262,7 @@ public partial class InterpretationScreenWindow : Window
         var historyGrew = change.History.Count > 0 &&
             change.History[^1].SequenceId != (_shown.History.Count > 0 ? _shown.History[^1].SequenceId : 0);
         _shown = change;
-        TrackReadyGroup(change.Current);
+        TrackReadyGroup(change.Current, at);
         RenderLive(historyGrew);
     }
 
@@ -265,7 +270,7 @@ public partial class InterpretationScreenWindow : Window
     /// Remembers when the current group first had every shown side final, which is when its
     /// reading hold starts.
     /// </summary>
-    private void TrackReadyGroup(InterpretationDisplayGroup? current)
+    private void TrackReadyGroup(InterpretationDisplayGroup? current, DateTimeOffset at)
     {
         if (current is null)
         {
@@ -282,7 +287,7 @@ public partial class InterpretationScreenWindow : Window
         else if (_readyGroupSequence != current.SequenceId)
         {
             _readyGroupSequence = current.SequenceId;
-            _readyTimestamp = Stopwatch.GetTimestamp();
+            _readyAt = at;
         }
 
         static bool IsComplete(InterpretationDisplayText text) =>
@@ -784,6 +789,17 @@ public partial class InterpretationScreenWindow : Window
             RenderLive(historyGrew: false);
             RenderMeetingRecord(addedEntry: false);
         });
+    }
+
+    /// <summary>
+    /// The history area shrinks or grows with the current group's rows, which changes how many
+    /// whole history groups fit above it.
+    /// </summary>
+    private void OnHistoryViewportSizeChanged(object sender, SizeChangedEventArgs e)
+    {
+        if (!e.HeightChanged) return;
+        _renderedHistory = null;
+        Dispatcher.BeginInvoke(DispatcherPriority.Loaded, () => RenderLive(historyGrew: false));
     }
 
     /// <summary>
