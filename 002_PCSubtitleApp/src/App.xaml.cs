@@ -324,7 +324,7 @@ public partial class App : System.Windows.Application
         if (args.Contains("--acceptance-audio=microphone", StringComparer.Ordinal))
             Settings = Settings with { AudioSource = AudioSourceKind.Microphone, AudioDeviceId = null };
         else if (args.Contains("--acceptance-audio=system", StringComparer.Ordinal))
-            Settings = Settings with { AudioSource = AudioSourceKind.System, AudioDeviceId = null };
+            Settings = Settings with { AudioSource = AudioSourceKind.SystemOutputLoopback, AudioDeviceId = null };
         if (args.Contains("--acceptance-language=en-US", StringComparer.Ordinal))
         {
             Settings = Settings with { UiLanguage = "en-US" };
@@ -426,10 +426,10 @@ public partial class App : System.Windows.Application
             dwellArgument["--acceptance-subtitle-bar-mode-seconds=".Length..], out var requested))
             dwellSeconds = Math.Clamp(requested, 20, 30);
         SubtitleDisplayMode[] modes = [
-            SubtitleDisplayMode.Bilingual,
+            SubtitleDisplayMode.OriginalAndTranslation,
             SubtitleDisplayMode.OriginalOnly,
             SubtitleDisplayMode.TranslationOnly,
-            SubtitleDisplayMode.Bilingual
+            SubtitleDisplayMode.OriginalAndTranslation
         ];
         foreach (var mode in modes)
         {
@@ -578,7 +578,7 @@ public partial class App : System.Windows.Application
             case "phase4-no-translation":
                 OpenActivation();
                 _activationWindow?.ShowAcceptanceStatus(AcceptanceLicenseStatus(
-                    LicensedFeature.OriginalOnly, MockLicenseState.Activated, "LicenseStatusOfflineActivated"));
+                    LicensedFeature.OriginalSubtitles, MockLicenseState.Activated, "LicenseStatusOfflineActivated"));
                 acceptanceWindow = _activationWindow;
                 break;
             case "settings":
@@ -643,7 +643,7 @@ public partial class App : System.Windows.Application
                 break;
             case "audio-system":
                 OpenSettings();
-                _settingsWindow?.ShowAudioForAcceptance(AudioSourceKind.System, "AudioStatusStopped");
+                _settingsWindow?.ShowAudioForAcceptance(AudioSourceKind.SystemOutputLoopback, "AudioStatusStopped");
                 acceptanceWindow = _settingsWindow;
                 break;
             case "audio-microphone":
@@ -653,12 +653,12 @@ public partial class App : System.Windows.Application
                 break;
             case "audio-capturing":
                 OpenSettings();
-                _settingsWindow?.ShowAudioForAcceptance(AudioSourceKind.System, "AudioStatusCapturing");
+                _settingsWindow?.ShowAudioForAcceptance(AudioSourceKind.SystemOutputLoopback, "AudioStatusCapturing");
                 acceptanceWindow = _settingsWindow;
                 break;
             case "audio-device-lost":
                 OpenSettings();
-                _settingsWindow?.ShowAudioForAcceptance(AudioSourceKind.System, "AudioStatusDeviceLost");
+                _settingsWindow?.ShowAudioForAcceptance(AudioSourceKind.SystemOutputLoopback, "AudioStatusDeviceLost");
                 acceptanceWindow = _settingsWindow;
                 break;
             case "subtitle":
@@ -865,12 +865,12 @@ public partial class App : System.Windows.Application
             PresentationWindowMode = PresentationWindowMode.InterpretationScreen,
             InterpretationScreen = Settings.InterpretationScreen with
             {
-                SubtitleDisplayMode = SubtitleDisplayMode.Bilingual,
+                SubtitleDisplayMode = SubtitleDisplayMode.OriginalAndTranslation,
                 IsFullScreen = fullScreen,
                 IsLocked = false,
                 IsTopmost = true,
                 SizePreset = SubtitleSizePreset.Medium,
-                HistoryDensity = InterpretationHistoryDensity.Expanded
+                HistoryDensity = InterpretationHistoryDensity.Spacious
             }
         });
         InterpretationWindow.ApplySettings(Settings);
@@ -1042,7 +1042,7 @@ public partial class App : System.Windows.Application
             var sessionOptionsChanged = subtitleSourceChanged || hardwareSelectionChanged
                 || !string.Equals(Settings.RecognitionServerHost, settings.RecognitionServerHost, StringComparison.Ordinal)
                 || !string.Equals(Settings.RemoteTranscriptServerAddress, settings.RemoteTranscriptServerAddress, StringComparison.Ordinal)
-                || (Settings.SubtitleSourceMode == SubtitleSourceMode.LocalRecognition && languageChanged);
+                || (Settings.SubtitleSourceMode == SubtitleSourceMode.LocalAudio && languageChanged);
             if (sessionOptionsChanged && wasActive)
                 await StopRecognitionAsync();
             Settings = SettingsValidator.Normalize(settings);
@@ -1055,7 +1055,7 @@ public partial class App : System.Windows.Application
             OverlayWindow.ApplySettings(Settings);
             InterpretationWindow.ApplySettings(Settings);
             _settingsWindow?.ApplyExternalSettings(Settings);
-            if (subtitleSourceChanged && Settings.SubtitleSourceMode == SubtitleSourceMode.LocalRecognition)
+            if (subtitleSourceChanged && Settings.SubtitleSourceMode == SubtitleSourceMode.LocalAudio)
             {
                 OverlayWindow.ClearRemoteMeeting();
                 InterpretationWindow.ClearRemoteMeeting();
@@ -1066,7 +1066,7 @@ public partial class App : System.Windows.Application
             if (presentationWindowModeChanged) ApplyConfiguredWindowVisibility();
             _logger.Information("settings.saved", "Non-sensitive application settings updated.");
             if (Settings.AutoStartRecognition &&
-                Settings.SubtitleSourceMode == SubtitleSourceMode.LocalRecognition)
+                Settings.SubtitleSourceMode == SubtitleSourceMode.LocalAudio)
             {
                 _autoRetryTimer.Start();
                 var currentServerIsValid = RecognitionEndpoint.ValidateHost(
@@ -1126,7 +1126,7 @@ public partial class App : System.Windows.Application
             await _settingsStore.SaveAsync(normalized);
             Settings = normalized;
             ApplySettingsSnapshot(Settings);
-            restartLocalSession = Settings.SubtitleSourceMode == SubtitleSourceMode.LocalRecognition
+            restartLocalSession = Settings.SubtitleSourceMode == SubtitleSourceMode.LocalAudio
                 && (ActiveBackendSession is not null
                     || _audioCapture?.Status.State is AudioCaptureState.Starting
                         or AudioCaptureState.Capturing or AudioCaptureState.Paused);
@@ -1184,13 +1184,13 @@ public partial class App : System.Windows.Application
                 // may have come in while StopRecognitionAsync was awaited; the older restart then
                 // leaves the start to the newer one.
                 if (generation != Volatile.Read(ref _languageRestartGeneration) ||
-                    Settings.SubtitleSourceMode != SubtitleSourceMode.LocalRecognition)
+                    Settings.SubtitleSourceMode != SubtitleSourceMode.LocalAudio)
                     return;
                 _logger.Information("recognition.language_restart_begin",
                     $"Generation={generation}.");
                 await StopRecognitionAsync();
                 if (generation != Volatile.Read(ref _languageRestartGeneration) ||
-                    Settings.SubtitleSourceMode != SubtitleSourceMode.LocalRecognition)
+                    Settings.SubtitleSourceMode != SubtitleSourceMode.LocalAudio)
                     return;
                 if (Settings.AutoStartRecognition)
                 {
@@ -1379,7 +1379,7 @@ public partial class App : System.Windows.Application
                     var provisioning = new EmbeddedRecognitionCredentialProvisioner(
                         credentialStore, typeof(App).Assembly).ProvisionIfMissing();
                     _logger.Information("recognition.credential_provisioning", $"Result={provisioning}.");
-                    if (provisioning != EmbeddedCredentialProvisioningResult.Stored)
+                    if (provisioning != EmbeddedCredentialProvisioningResult.Configured)
                     {
                         _ = validator.TryValidate(parameters, out var validationFailure);
                         throw new RecognitionBackendAuthenticationException(
@@ -1414,6 +1414,8 @@ public partial class App : System.Windows.Application
                     await session.DisposeAsync();
                     return;
                 }
+                // A session left connected by a pause is disposed before the new one replaces it.
+                await DisposeBackendSessionAsync();
                 // The session is published before StartAsync so that its state and subtitle
                 // callbacks pass the ReferenceEquals(sender, ActiveBackendSession) checks while it
                 // is starting.
@@ -1560,14 +1562,14 @@ public partial class App : System.Windows.Application
 
     public Task ToggleAudioCaptureAsync()
     {
-        if (Settings.SubtitleSourceMode != SubtitleSourceMode.LocalRecognition)
+        if (Settings.SubtitleSourceMode != SubtitleSourceMode.LocalAudio)
             return Task.CompletedTask;
         return IsAudioCapturing ? PauseAudioCaptureAsync() : StartAudioCaptureAsync();
     }
 
     public async Task ToggleRecognitionAsync()
     {
-        if (Settings.SubtitleSourceMode == SubtitleSourceMode.LocalRecognition)
+        if (Settings.SubtitleSourceMode == SubtitleSourceMode.LocalAudio)
         {
             await ToggleAudioCaptureAsync();
             return;
@@ -1586,7 +1588,7 @@ public partial class App : System.Windows.Application
         try
         {
             var session = _remoteTranscriptSession;
-            if (session is null || Settings.SubtitleSourceMode != SubtitleSourceMode.RemoteTranscript)
+            if (session is null || Settings.SubtitleSourceMode != SubtitleSourceMode.RemoteSubtitles)
                 return;
             // In any connecting or live state, a remote session that is not paused gets paused;
             // otherwise it is completed and started again with fresh options, which gives it a new
@@ -1681,7 +1683,7 @@ public partial class App : System.Windows.Application
         _backendSessionState = backendState;
         // A remote transcript shows Paused whenever the user paused it; local recognition resolves
         // the shown state from backend state, the paused flag and the capture state together.
-        var visibleState = Settings.SubtitleSourceMode == SubtitleSourceMode.RemoteTranscript
+        var visibleState = Settings.SubtitleSourceMode == SubtitleSourceMode.RemoteSubtitles
             ? _userPaused ? BackendSessionState.Paused : backendState
             : BackendVisibleStateResolver.Resolve(backendState, _userPaused, IsAudioCapturing);
         _visibleBackendState = visibleState;
@@ -2168,7 +2170,7 @@ public partial class App : System.Windows.Application
                 return;
             }
             // Recoverable remote transcript failures show Reconnecting rather than an error.
-            if (Settings.SubtitleSourceMode == SubtitleSourceMode.RemoteTranscript && failure.IsRecoverable)
+            if (Settings.SubtitleSourceMode == SubtitleSourceMode.RemoteSubtitles && failure.IsRecoverable)
             {
                 ApplyVisibleBackendState(BackendSessionState.Reconnecting);
                 return;
@@ -2219,12 +2221,12 @@ public partial class App : System.Windows.Application
     {
         // The auto-retry tick does nothing while paused, capturing or with a session active, so
         // the 5 s timer only starts recognition when it is idle.
-        if (IsExiting || Settings.SubtitleSourceMode != SubtitleSourceMode.LocalRecognition ||
+        if (IsExiting || Settings.SubtitleSourceMode != SubtitleSourceMode.LocalAudio ||
             !Settings.AutoStartRecognition || _userPaused || IsAudioCapturing || ActiveBackendSession is not null) return;
         // An empty server host stops the retry timer and reports once; a message key that is
         // already shown is not written again.
         if (RecognitionEndpoint.ValidateHost(Settings.RecognitionServerHost, out _) ==
-            RecognitionHostValidationError.Empty)
+            RecognitionHostValidationError.Required)
         {
             _autoRetryTimer.Stop();
             if (!string.Equals(_visibleBackendMessageKey,
@@ -2243,7 +2245,7 @@ public partial class App : System.Windows.Application
 
     public async Task OpenMeetingSelectionAsync(Window? owner = null)
     {
-        if (Settings.SubtitleSourceMode != SubtitleSourceMode.RemoteTranscript) return;
+        if (Settings.SubtitleSourceMode != SubtitleSourceMode.RemoteSubtitles) return;
         var parent = owner ?? (OverlayWindow.IsVisible ? OverlayWindow : (Window)InterpretationWindow);
         var selection = new MeetingSelectionWindow(_meetingLookupService, _selectedMeetingTitle)
         { Owner = parent, WindowStartupLocation = WindowStartupLocation.CenterOwner, Topmost = true };
@@ -2286,6 +2288,19 @@ public partial class App : System.Windows.Application
         Settings.RecognitionLanguage,
         Settings.TranslationTargetLanguage,
         true,
+        new AudioStreamFormat(16000, 1, 16, "pcm_s16le"));
+
+    /// <summary>
+    /// Local recognition options carry the translation setting; the licence gate may still turn
+    /// translation off when it signs them.
+    /// </summary>
+    private BackendSessionOptions CreateSessionOptions() => new(
+        Settings.InstallationId,
+        Guid.NewGuid().ToString("D"),
+        Settings.RecognitionEngine,
+        Settings.RecognitionLanguage,
+        Settings.TranslationTargetLanguage,
+        Settings.TranslationEnabled,
         new AudioStreamFormat(16000, 1, 16, "pcm_s16le"));
 
     private async Task RecoverFromDeviceChangeAsync()
@@ -2342,9 +2357,9 @@ public partial class App : System.Windows.Application
         if (!_presentationWindowsEnabled) return;
         // Both means show both windows; when both are shown, the interpretation screen gets focus.
         var showSubtitleBar = Settings.PresentationWindowMode is
-            PresentationWindowMode.SubtitleBar or PresentationWindowMode.Both;
+            PresentationWindowMode.SubtitleBar or PresentationWindowMode.SubtitleBarAndInterpretationScreen;
         var showInterpretationScreen = Settings.PresentationWindowMode is
-            PresentationWindowMode.InterpretationScreen or PresentationWindowMode.Both;
+            PresentationWindowMode.InterpretationScreen or PresentationWindowMode.SubtitleBarAndInterpretationScreen;
         if (showSubtitleBar) OverlayWindow.Show(); else OverlayWindow.Hide();
         if (showInterpretationScreen) InterpretationWindow.Show(); else InterpretationWindow.Hide();
         if (showInterpretationScreen) InterpretationWindow.Activate();

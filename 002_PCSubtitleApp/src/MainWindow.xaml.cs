@@ -12,10 +12,8 @@ using PCSubtitle.App.Controls;
 using PCSubtitle.App.Services;
 using PCSubtitle.Core.Licensing;
 using PCSubtitle.Core.Models;
-using PCSubtitle.Core.Localization;
 using PCSubtitle.Core.Settings;
 using PCSubtitle.Core.Subtitles;
-using PCSubtitle.Core.Transcripts;
 
 namespace PCSubtitle.App;
 
@@ -79,13 +77,13 @@ public partial class MainWindow : Window
                 diagnostic.VisibleAt);
             OnSubtitleViewRendered(diagnostic);
             // In bilingual mode a render where exactly one of the two rows has text is recorded as
-            // cross-ready.
+            // cross-ready: a one-sided render, and so a skew between the pair's two rows.
             var visualCounts = CurrentVisualLineCounts();
-            if (_subtitleBarPresenter.Mode == SubtitleDisplayMode.Bilingual)
+            if (_subtitleBarPresenter.Mode == SubtitleDisplayMode.OriginalAndTranslation)
             {
                 var crossReady = (visualCounts.OriginalLines == 0)
                     != (visualCounts.TranslationLines == 0);
-                _subtitleBarPresenter.RecordBilingualRender(crossReady);
+                _subtitleBarPresenter.RecordBilingualRender(crossReady, crossReady);
             }
             ((App)Application.Current).RecordSubtitleBarRendered(
                 diagnostic,
@@ -214,7 +212,7 @@ public partial class MainWindow : Window
         _placementInitialized = true;
         LockIcon.Data = (Geometry)FindResource(settings.OverlayLocked ? "IconLock" : "IconUnlock");
         LockButton.ToolTip = LocalizationService.Get(settings.OverlayLocked ? "UnlockOverlay" : "LockOverlay");
-        SelectMeetingButton.Visibility = settings.SubtitleSourceMode == SubtitleSourceMode.RemoteTranscript
+        SelectMeetingButton.Visibility = settings.SubtitleSourceMode == SubtitleSourceMode.RemoteSubtitles
             ? Visibility.Visible
             : Visibility.Collapsed;
         OverlayRecognitionLanguageButton.IsEnabled = true;
@@ -284,14 +282,14 @@ public partial class MainWindow : Window
         }
 
         if (update.Mode == SubtitleDisplayMode.OriginalOnly
-            && update.Writer == SubtitleBarWriter.Original)
+            && update.Writer == SubtitleBarWriter.AsrOriginal)
         {
             QueueOriginalOnlyUpdate(update);
             return;
         }
 
-        if (update.Mode == SubtitleDisplayMode.Bilingual
-            && update.Writer == SubtitleBarWriter.BilingualPair)
+        if (update.Mode == SubtitleDisplayMode.OriginalAndTranslation
+            && update.Writer == SubtitleBarWriter.TransBilingual)
         {
             QueueBilingualPairUpdate(update);
             return;
@@ -559,7 +557,7 @@ public partial class MainWindow : Window
         // this is logged to show a final lost to partial capacity.
         if (!update.IsFinal
             && update.Mode == SubtitleDisplayMode.OriginalOnly
-            && update.Writer == SubtitleBarWriter.Original
+            && update.Writer == SubtitleBarWriter.AsrOriginal
             && SubtitleView.OriginalCommittedSegmentCountForDiagnostics
                 < committedBeforeApply)
         {
@@ -650,7 +648,7 @@ public partial class MainWindow : Window
 
     public void UpdateBackendFailure(string messageKey)
     {
-        _backendState = BackendSessionState.Error;
+        _backendState = BackendSessionState.Failed;
         _backendMessageKey = messageKey;
         ClearTransientSubtitles();
         RefreshStartPauseVisual();
@@ -707,7 +705,7 @@ public partial class MainWindow : Window
             SubtitleFontFamily(),
             SettingsValidator.OriginalFontSize(sizePreset),
             SettingsValidator.TranslationFontSize(sizePreset),
-            bilingual ? SubtitleDisplayMode.Bilingual : SubtitleDisplayMode.OriginalOnly);
+            bilingual ? SubtitleDisplayMode.OriginalAndTranslation : SubtitleDisplayMode.OriginalOnly);
         SubtitleView.SetAcceptanceRows(
             "公司内部单语实时字幕稳定性验收测试。",
             "这是第二句话，必须先使用第一行剩余空间，放不下的文字再自然换到第二行。",
@@ -784,12 +782,12 @@ public partial class MainWindow : Window
     {
         // In remote mode the bar counts as running while a real meeting is selected and the
         // session is live or connecting; in local mode the audio capture state decides.
-        var running = _settings.SubtitleSourceMode == SubtitleSourceMode.RemoteTranscript
+        var running = _settings.SubtitleSourceMode == SubtitleSourceMode.RemoteSubtitles
             ? !_meetingUiPreview
                 && _selectedMeetingTitle is not null
                 && _backendState is
-                    BackendSessionState.Ready or
-                    BackendSessionState.Active or
+                    BackendSessionState.Connected or
+                    BackendSessionState.Recognizing or
                     BackendSessionState.KeepAlive or
                     BackendSessionState.Connecting or
                     BackendSessionState.Reconnecting
@@ -802,7 +800,7 @@ public partial class MainWindow : Window
     private void RefreshBackendState()
     {
         var active = ((SolidColorBrush)FindResource("ConnectedStatusBrush")).Color;
-        if (_settings.SubtitleSourceMode == SubtitleSourceMode.RemoteTranscript)
+        if (_settings.SubtitleSourceMode == SubtitleSourceMode.RemoteSubtitles)
         {
             string titleKey;
             string detailKey;
@@ -822,13 +820,13 @@ public partial class MainWindow : Window
             {
                 (titleKey, detailKey, dotColor) = _backendState switch
                 {
-                    BackendSessionState.Ready or BackendSessionState.Active
+                    BackendSessionState.Connected or BackendSessionState.Recognizing
                         => ("MeetingConnected", "MeetingConnected", active),
                     BackendSessionState.Connecting
                         => ("RemoteTranscriptConnecting", "RemoteTranscriptConnecting", Color.FromRgb(245, 190, 60)),
                     BackendSessionState.Reconnecting
                         => ("RemoteTranscriptReconnecting", "RemoteTranscriptReconnecting", Color.FromRgb(245, 190, 60)),
-                    BackendSessionState.Error
+                    BackendSessionState.Failed
                         => ("RemoteTranscriptConnectionFailed", "RemoteTranscriptConnectionFailed", Color.FromRgb(239, 86, 105)),
                     _ => ("RemoteTranscriptDisconnected", "RemoteTranscriptDisconnected", Color.FromRgb(148, 163, 184))
                 };
@@ -860,11 +858,12 @@ public partial class MainWindow : Window
         }
         var (titleKey2, stateDetailKey, dotColor2) = _backendState switch
         {
-            BackendSessionState.Ready or BackendSessionState.Active
+            BackendSessionState.Connected or BackendSessionState.Recognizing
+                or BackendSessionState.ActiveCapturing or BackendSessionState.Finalizing
                 => ("OverlayStatusConnected", "RecognitionConnected", active),
             BackendSessionState.Connecting or BackendSessionState.Reconnecting
                 => ("OverlayStatusConnecting", "RecognitionConnecting", Color.FromRgb(245, 190, 60)),
-            BackendSessionState.Error
+            BackendSessionState.Failed
                 => ("OverlayStatusFailed", "RecognitionError", Color.FromRgb(239, 86, 105)),
             _ => ("OverlayStatusPaused", "RecognitionPaused", Color.FromRgb(148, 163, 184))
         };
@@ -1061,10 +1060,10 @@ public partial class MainWindow : Window
                     displayMode: SubtitleDisplayMode.OriginalOnly)),
             Choice(
                 "SubtitleDisplayBilingual",
-                _settings.SubtitleDisplayMode == SubtitleDisplayMode.Bilingual,
+                _settings.SubtitleDisplayMode == SubtitleDisplayMode.OriginalAndTranslation,
                 true,
                 () => SaveOverlayChoiceAsync(
-                    displayMode: SubtitleDisplayMode.Bilingual)),
+                    displayMode: SubtitleDisplayMode.OriginalAndTranslation)),
             Choice(
                 "SubtitleDisplayTranslationOnly",
                 _settings.SubtitleDisplayMode == SubtitleDisplayMode.TranslationOnly,

@@ -163,4 +163,19 @@ public partial class MeetingSelectionWindow : Window
 
         DragMove();
     }
+
+    /// <summary>
+    /// Walks up from the element (through the logical parent of text content, which has no visual
+    /// parent) and returns the nearest ancestor of type T, or the element itself when it is one.
+    /// </summary>
+    private static T? FindVisualAncestor<T>(DependencyObject? element) where T : DependencyObject
+    {
+        while (element is not null and not T)
+        {
+            element = element is System.Windows.Media.Visual or System.Windows.Media.Media3D.Visual3D
+                ? System.Windows.Media.VisualTreeHelper.GetParent(element)
+                : LogicalTreeHelper.GetParent(element);
+        }
+        return element as T;
+    }
 }

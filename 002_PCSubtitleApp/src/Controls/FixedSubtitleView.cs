@@ -79,7 +79,7 @@ internal sealed class FixedSubtitleView : FrameworkElement
     }
 
     public void SetBilingual(bool value) => SetDisplayMode(value
-        ? SubtitleDisplayMode.Bilingual
+        ? SubtitleDisplayMode.OriginalAndTranslation
         : SubtitleDisplayMode.OriginalOnly);
 
     public void ApplyGroup(SubtitleBarDisplayUpdate update)
@@ -105,16 +105,16 @@ internal sealed class FixedSubtitleView : FrameworkElement
         var translationBefore = CaptureGeometry(BackendSubtitleKind.Translation, GetVisibleRows(_translation, width, _translationFontSize, dpi), _translationFontSize, dpi);
         switch (update.PageMutation)
         {
-            case SubtitleBarPageMutation.Push:
+            case SubtitleBarPageMutation.UpdateActiveTail:
                 // A push changes only the original track. The translation keeps its previous
                 // content.
                 _original.Push(update.OriginalSegmentText, false);
                 break;
-            case SubtitleBarPageMutation.Reconcile:
+            case SubtitleBarPageMutation.RevisePairedTail:
                 _original.SetSnapshot(update.Group.OriginalSnapshot, update.Group.OriginalFinal, update.Group.OriginalStablePrefixLength);
                 _translation.SetSnapshot(update.Group.TranslationSnapshot, update.Group.TranslationFinal, update.Group.TranslationStablePrefixLength);
                 break;
-            case SubtitleBarPageMutation.Restore:
+            case SubtitleBarPageMutation.ReplacePage:
                 _original.SetSnapshot(update.Group.OriginalSnapshot, update.Group.OriginalFinal, update.Group.OriginalStablePrefixLength);
                 _translation.SetSnapshot(update.Group.TranslationSnapshot, update.Group.TranslationFinal, update.Group.TranslationStablePrefixLength);
                 break;
@@ -148,7 +148,7 @@ internal sealed class FixedSubtitleView : FrameworkElement
         SetDisplayMode(update.Mode);
         switch (update.Writer)
         {
-            case SubtitleBarWriter.Original:
+            case SubtitleBarWriter.AsrOriginal:
                 if (update.IsFinal)
                 {
                     _original.Push(update.Original, false);
@@ -168,10 +168,10 @@ internal sealed class FixedSubtitleView : FrameworkElement
                     _original.Push(update.Original, false);
                 }
                 break;
-            case SubtitleBarWriter.Translation:
+            case SubtitleBarWriter.TransTranslation:
                 _translation.Push(update.Translation, update.IsFinal);
                 break;
-            case SubtitleBarWriter.Pair:
+            case SubtitleBarWriter.TransBilingual:
                 if (update.IsFinal)
                 {
                     _original.Push(update.Original, false);
@@ -485,7 +485,7 @@ internal sealed class FixedSubtitleView : FrameworkElement
     public double RequiredBodyHeight(double pixelsPerDip)
     {
         var originalHeight = MeasureLineHeight(_originalFontSize, pixelsPerDip);
-        if (_displayMode == SubtitleDisplayMode.Bilingual)
+        if (_displayMode == SubtitleDisplayMode.OriginalAndTranslation)
         {
             var translationHeight = MeasureLineHeight(_translationFontSize, pixelsPerDip);
             // Example: original lines 40 high and translation lines 32 high give 40*2 + 6 + 32*2 =
@@ -570,7 +570,7 @@ internal sealed class FixedSubtitleView : FrameworkElement
     {
         SubtitleDisplayMode.OriginalOnly => kind == BackendSubtitleKind.Original,
         SubtitleDisplayMode.TranslationOnly => kind == BackendSubtitleKind.Translation,
-        SubtitleDisplayMode.Bilingual => true,
+        SubtitleDisplayMode.OriginalAndTranslation => true,
         _ => true
     };
 
@@ -643,7 +643,7 @@ internal sealed class FixedSubtitleView : FrameworkElement
         if (double.IsNaN(width) || width <= 1)
             width = 960;
         var dpi = Math.Max(1, VisualTreeHelper.GetDpi(this).PixelsPerDip);
-        if (mode == SubtitleDisplayMode.Bilingual)
+        if (mode == SubtitleDisplayMode.OriginalAndTranslation)
         {
             // 双语页以整组为单位继续，不允许只推进原文而让译文沿用旧页。
             while ((_original.Layout(width, _originalFontSize, dpi, MeasureText).Count > 2 ||
@@ -1068,7 +1068,7 @@ internal sealed class FixedSubtitleView : FrameworkElement
         fontSize = Math.Max(1, fontSize);
         pixelsPerDip = Math.Max(1, pixelsPerDip);
         var lineHeight = MeasureLineHeight(fontSize, pixelsPerDip);
-        var trackTop = kind == BackendSubtitleKind.Translation && _displayMode == SubtitleDisplayMode.Bilingual ?
+        var trackTop = kind == BackendSubtitleKind.Translation && _displayMode == SubtitleDisplayMode.OriginalAndTranslation ?
             MeasureLineHeight(_originalFontSize, pixelsPerDip) * 2 + BilingualGap : 0;
         return rows.Select((row, index) =>
         {

@@ -62,10 +62,10 @@ public partial class SubtitleBarBrandingView : UserControl
         BrandDivider.Visibility = _cachedLogo is not null && companyName.Length > 0
             ? System.Windows.Visibility.Visible
             : System.Windows.Visibility.Collapsed;
-        // Unknown or medium strength falls back to 0.86 opacity.
+        // Unknown or standard strength falls back to 0.86 opacity.
         BrandRoot.Opacity = settings.WatermarkStrength switch
         {
-            WatermarkStrength.Weak => 0.72,
+            WatermarkStrength.Subtle => 0.72,
             WatermarkStrength.Strong => 1.00,
             _ => 0.86
         };

@@ -16,6 +16,11 @@ public sealed class OriginalFinalVisibilityProtection
         _timeProvider = timeProvider ?? TimeProvider.System;
     }
 
+    /// <summary>
+    /// True from BeginFinal until the final's render is recorded; no visible time has started yet.
+    /// </summary>
+    public bool IsAwaitingRender => _awaitingRenderSequence is not null;
+
     public void BeginFinal(long sequence)
     {
         _awaitingRenderSequence = sequence;
