@@ -1379,7 +1379,7 @@ public partial class App : System.Windows.Application
                     var provisioning = new EmbeddedRecognitionCredentialProvisioner(
                         credentialStore, typeof(App).Assembly).ProvisionIfMissing();
                     _logger.Information("recognition.credential_provisioning", $"Result={provisioning}.");
-                    if (provisioning != EmbeddedCredentialProvisioningResult.Configured)
+                    if (provisioning != EmbeddedCredentialProvisioningResult.Stored)
                     {
                         _ = validator.TryValidate(parameters, out var validationFailure);
                         throw new RecognitionBackendAuthenticationException(
