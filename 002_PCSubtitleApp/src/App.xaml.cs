@@ -2291,17 +2291,14 @@ public partial class App : System.Windows.Application
         new AudioStreamFormat(16000, 1, 16, "pcm_s16le"));
 
     /// <summary>
-    /// Local recognition options carry the translation setting; the licence gate may still turn
-    /// translation off when it signs them.
+    /// Local recognition options carry the translation setting and the recognition server host; the
+    /// licence gate may still turn translation off when it signs them.
     /// </summary>
-    private BackendSessionOptions CreateSessionOptions() => new(
-        Settings.InstallationId,
-        Guid.NewGuid().ToString("D"),
-        Settings.RecognitionEngine,
-        Settings.RecognitionLanguage,
-        Settings.TranslationTargetLanguage,
-        Settings.TranslationEnabled,
-        new AudioStreamFormat(16000, 1, 16, "pcm_s16le"));
+    private BackendSessionOptions CreateSessionOptions() => CreateRemoteSessionOptions() with
+    {
+        TranslationEnabled = Settings.TranslationEnabled,
+        RecognitionServerHost = Settings.RecognitionServerHost
+    };
 
     private async Task RecoverFromDeviceChangeAsync()
     {
