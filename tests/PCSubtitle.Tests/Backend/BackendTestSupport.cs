@@ -61,15 +61,22 @@ internal static class BackendTestSupport
             new ClientParameterRecognitionBackendCapabilityValidator(), new NullPrivacySafeLogger());
     }
 
-    public static BackendSessionOptions LocalOptions(AppSettings settings) => new(
+    /// <summary>
+    /// Session options as App.xaml.cs makes them: a remote transcript always asks for translation,
+    /// local recognition follows the translation setting and carries the recognition server host.
+    /// </summary>
+    public static BackendSessionOptions RemoteOptions(AppSettings settings) => new(
         settings.InstallationId,
         Guid.NewGuid().ToString("D"),
         settings.RecognitionEngine,
         settings.RecognitionLanguage,
         settings.TranslationTargetLanguage,
-        settings.TranslationEnabled,
-        new AudioStreamFormat(16000, 1, 16, "pcm_s16le"))
+        true,
+        new AudioStreamFormat(16000, 1, 16, "pcm_s16le"));
+
+    public static BackendSessionOptions LocalOptions(AppSettings settings) => RemoteOptions(settings) with
     {
+        TranslationEnabled = settings.TranslationEnabled,
         RecognitionServerHost = settings.RecognitionServerHost,
     };
 

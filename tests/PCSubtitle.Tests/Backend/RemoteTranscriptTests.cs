@@ -3,6 +3,7 @@ using PCSubtitle.Core.Contracts;
 using PCSubtitle.Core.Models;
 using PCSubtitle.Infrastructure.Backend;
 using PCSubtitle.Stubs.RecognitionServer;
+using static PCSubtitle.Tests.Backend.BackendTestSupport;
 
 namespace PCSubtitle.Tests.Backend;
 
@@ -43,7 +44,7 @@ public class RemoteTranscriptTests : IDisposable
             session.FailureReceived += (_, failure) => failures.Enqueue(failure);
             await using (session)
             {
-                await BackendTestSupport.WaitUntilAsync(() => subtitles.Any(s => s.Kind == BackendSubtitleKind.Translation)
+                await WaitUntilAsync(() => subtitles.Any(s => s.Kind == BackendSubtitleKind.Translation)
                     && subtitles.Any(s => s is { Kind: BackendSubtitleKind.Original, IsFinal: false }));
                 var translation = subtitles.First(s => s.Kind == BackendSubtitleKind.Translation);
                 Assert.Contains(translation.Text, new[] { "大家早上好", "预算已批准" });
@@ -56,10 +57,10 @@ public class RemoteTranscriptTests : IDisposable
                 Assert.Empty(failures);
 
                 await session.StartAsync(RemoteOptions(settings));
-                await BackendTestSupport.WaitUntilAsync(() => subtitles.Count > countAtPause + 3);
+                await WaitUntilAsync(() => subtitles.Count > countAtPause + 3);
 
                 await server.DisposeAsync();
-                await BackendTestSupport.WaitUntilAsync(() => !failures.IsEmpty);
+                await WaitUntilAsync(() => !failures.IsEmpty);
                 Assert.Equal(new BackendFailure("RemoteTranscriptConnectionLost", "RemoteTranscriptConnectionFailed", true),
                     failures.Single());
             }
@@ -89,13 +90,4 @@ public class RemoteTranscriptTests : IDisposable
         await Assert.ThrowsAsync<InvalidOperationException>(
             () => new UnavailableMeetingLookupService().LookupAsync("4711"));
     }
-
-    private static BackendSessionOptions RemoteOptions(AppSettings settings) => new(
-        settings.InstallationId,
-        Guid.NewGuid().ToString("D"),
-        settings.RecognitionEngine,
-        settings.RecognitionLanguage,
-        settings.TranslationTargetLanguage,
-        true,
-        new AudioStreamFormat(16000, 1, 16, "pcm_s16le"));
 }
