@@ -11,8 +11,6 @@ namespace PCSubtitle.Infrastructure.Backend;
 /// </summary>
 public sealed class AliyunParaformerRealtimeBackendClient : IAsyncDisposable
 {
-    private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(10);
-
     private readonly RecognitionAuthenticationProvider _authentication;
     private readonly IBackendWebSocketTransportFactory _transports;
     private readonly BackendSubtitleEventParser _parser = new();
@@ -49,25 +47,8 @@ public sealed class AliyunParaformerRealtimeBackendClient : IAsyncDisposable
             _authentication.Create(),
             options.SourceLanguage,
             TranslationTarget(options) ?? string.Empty);
-        var transport = _transports.Create();
-        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        timeout.CancelAfter(ConnectTimeout);
-        try
-        {
-            await transport.ConnectAsync(uri, timeout.Token);
-        }
-        catch (OperationCanceledException exception) when (!cancellationToken.IsCancellationRequested)
-        {
-            await transport.DisposeAsync();
-            throw new TimeoutException("The recognition gateway did not answer in time.", exception);
-        }
-        catch
-        {
-            await transport.DisposeAsync();
-            throw;
-        }
-
-        _transport = transport;
+        _transport = await _transports.OpenAsync(uri, null,
+            "The recognition gateway did not answer in time.", cancellationToken);
     }
 
     internal ValueTask SendAudioAsync(ReadOnlyMemory<byte> pcm, CancellationToken cancellationToken) =>

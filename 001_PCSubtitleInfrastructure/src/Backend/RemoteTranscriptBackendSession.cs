@@ -15,7 +15,6 @@ namespace PCSubtitle.Infrastructure.Backend;
 /// </summary>
 public sealed class RemoteTranscriptBackendSession : IAsyncDisposable
 {
-    private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(10);
     private static readonly TimeSpan CloseTimeout = TimeSpan.FromSeconds(2);
 
     private readonly Func<string> _serverAddress;
@@ -153,44 +152,34 @@ public sealed class RemoteTranscriptBackendSession : IAsyncDisposable
     {
         var uri = TranscriptEndpoint.BuildUri(_serverAddress(),
             DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), _hostCode);
-        var transport = _transports.Create();
-        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-        timeout.CancelAfter(ConnectTimeout);
         try
         {
-            await transport.ConnectAsync(uri, timeout.Token);
-            var first = await transport.ReceiveAsync(timeout.Token);
-            if (first.Kind != BackendWebSocketMessageKind.Text)
-            {
-                throw new RemoteMeetingRejectedException();
-            }
-
-            using var document = BackendSubtitleEventParser.ParseDocument(first.Text!);
-            var root = document.RootElement;
-            if (BackendSubtitleEventParser.ReadString(root, "kind") != "meeting"
-                || BackendSubtitleEventParser.ReadString(root, "title") is not { Length: > 0 } title)
-            {
-                throw new InvalidOperationException("The transcript server did not name the meeting.");
-            }
-
-            MeetingTitle = title;
-            return transport;
+            return await _transports.OpenAsync(uri, ReadMeetingTitleAsync,
+                "The transcript server did not answer in time.", cancellationToken);
         }
         catch (RecognitionBackendException exception) when (exception.StatusCode is 403 or 404)
         {
-            await transport.DisposeAsync();
             throw new RemoteMeetingRejectedException(exception);
         }
-        catch (OperationCanceledException exception) when (!cancellationToken.IsCancellationRequested)
+    }
+
+    private async Task ReadMeetingTitleAsync(IBackendWebSocketTransport transport, CancellationToken cancellationToken)
+    {
+        var first = await transport.ReceiveAsync(cancellationToken);
+        if (first.Kind != BackendWebSocketMessageKind.Text)
         {
-            await transport.DisposeAsync();
-            throw new TimeoutException("The transcript server did not answer in time.", exception);
+            throw new RemoteMeetingRejectedException();
         }
-        catch
+
+        using var document = BackendSubtitleEventParser.ParseDocument(first.Text!);
+        var root = document.RootElement;
+        if (BackendSubtitleEventParser.ReadString(root, "kind") != "meeting"
+            || BackendSubtitleEventParser.ReadString(root, "title") is not { Length: > 0 } title)
         {
-            await transport.DisposeAsync();
-            throw;
+            throw new InvalidOperationException("The transcript server did not name the meeting.");
         }
+
+        MeetingTitle = title;
     }
 
     private async Task ReceiveLoopAsync(IBackendWebSocketTransport transport, CancellationToken cancellationToken)
