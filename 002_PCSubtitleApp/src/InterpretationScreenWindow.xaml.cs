@@ -643,7 +643,7 @@ public partial class InterpretationScreenWindow : Window
             return image;
         }
         catch (Exception exception) when (exception is IOException or NotSupportedException
-            or UnauthorizedAccessException)
+            or UnauthorizedAccessException or FileFormatException)
         {
             return null;
         }

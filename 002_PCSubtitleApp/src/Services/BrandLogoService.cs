@@ -45,7 +45,7 @@ public sealed class BrandLogoService
             return Decode(File.ReadAllBytes(path));
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException
-                                              or NotSupportedException or ArgumentException)
+                                              or NotSupportedException or ArgumentException or FileFormatException)
         {
             return null;
         }
@@ -76,7 +76,7 @@ public sealed class BrandLogoService
             image = Decode(content);
         }
         catch (Exception exception) when (exception is NotSupportedException or ArgumentException
-                                              or IOException)
+                                              or IOException or FileFormatException)
         {
             return BrandLogoImportError.InvalidImage;
         }
