@@ -1013,6 +1013,7 @@ public partial class App : System.Windows.Application
         LocalizationService.Apply(language);
         OverlayWindow.RefreshLocalization();
         InterpretationWindow.RefreshLocalization();
+        _settingsWindow?.ApplyExternalSettings(Settings);
         _trayIcon?.RefreshText();
     }
 
@@ -1254,6 +1255,7 @@ public partial class App : System.Windows.Application
         Settings = Settings with { OverlayLocked = locked };
         await _settingsStore.SaveAsync(Settings);
         OverlayWindow.ApplySettings(Settings);
+        _settingsWindow?.ApplyExternalSettings(Settings);
     }
 
     public async Task SaveInterpretationScreenGeometryAsync(double left, double top,
@@ -1286,6 +1288,7 @@ public partial class App : System.Windows.Application
         };
         await _settingsStore.SaveAsync(Settings);
         InterpretationWindow.ApplySettings(Settings);
+        _settingsWindow?.ApplyExternalSettings(Settings);
     }
 
     public async Task SetInterpretationFullScreenAsync(bool isFullScreen)
