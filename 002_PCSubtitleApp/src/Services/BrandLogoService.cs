@@ -1,6 +1,7 @@
 using System.IO;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using PCSubtitle.Infrastructure.Storage;
 
 namespace PCSubtitle.App.Services;
 
@@ -25,8 +26,7 @@ public sealed class BrandLogoService
     /// </summary>
     public BrandLogoService(string? directory)
     {
-        _directory = directory ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PCSubtitle", "Branding");
+        _directory = directory ?? Path.Combine(AppDataFolder.Path, "Branding");
     }
 
     public string LogoPath => Path.Combine(_directory, LogoFileName);
