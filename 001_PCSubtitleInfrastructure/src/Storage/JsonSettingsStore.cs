@@ -1,5 +1,6 @@
 using System.Text.Json;
 using PCSubtitle.Core.Models;
+using PCSubtitle.Core.Settings;
 
 namespace PCSubtitle.Infrastructure.Storage;
 
@@ -23,14 +24,15 @@ public sealed class JsonSettingsStore
 
     /// <summary>
     /// A missing file loads as new AppSettings(); a value a converter does not know falls back as
-    /// that converter says, while malformed JSON throws.
+    /// that converter says, while malformed JSON throws. What is read passes through
+    /// SettingsValidator.Normalize, so older or hand-edited files are migrated and cleaned as they load.
     /// </summary>
     public async Task<AppSettings> LoadAsync()
     {
         if (!File.Exists(_path))
             return new AppSettings();
         await using var stream = new FileStream(_path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 4096, true);
-        return await JsonSerializer.DeserializeAsync<AppSettings>(stream, SerializerOptions) ?? new AppSettings();
+        return SettingsValidator.Normalize(await JsonSerializer.DeserializeAsync<AppSettings>(stream, SerializerOptions) ?? new AppSettings());
     }
 
     /// <summary>

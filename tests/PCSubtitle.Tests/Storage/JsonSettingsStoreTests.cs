@@ -27,6 +27,7 @@ public sealed class JsonSettingsStoreTests : IDisposable
             SubtitleSourceMode = SubtitleSourceMode.RemoteSubtitles,
             AudioSource = (AudioSourceKind)1,
             FollowDefaultAudioDevice = false,
+            AudioDeviceId = "device-1",
             SubtitleDisplayMode = (SubtitleDisplayMode)2,
             PresentationWindowMode = PresentationWindowMode.InterpretationScreen,
             InterpretationScreen = new InterpretationScreenSettings
@@ -38,7 +39,7 @@ public sealed class JsonSettingsStoreTests : IDisposable
                 MonitorDeviceName = @"\\.\DISPLAY2"
             },
             Branding = new BrandingSettings { CompanyName = "公司", WatermarkStrength = WatermarkStrength.Strong, BackgroundImageStrength = BackgroundImageStrength.Clear },
-            Appearance = new SubtitleAppearance { FontSize = 40, Top = 300 },
+            Appearance = new SubtitleAppearance { SizePreset = SubtitleSizePreset.Large, FontSize = 40, Top = 300 },
             License = new MockLicenseSettings
             {
                 State = MockLicenseState.WrongDevice,
@@ -80,11 +81,29 @@ public sealed class JsonSettingsStoreTests : IDisposable
     }
 
     [Fact]
+    public async Task AnOlderOrHandEditedFileLoadsNormalised()
+    {
+        var path = Path.Combine(_folder, "settings.json");
+        await File.WriteAllTextAsync(path, """
+            {"SchemaVersion":7,"InstallationId":"not-a-guid","UiLanguage":"fr-FR","RecognitionLanguage":"en-US",
+             "Appearance":{"FontSize":40}}
+            """);
+
+        var loaded = await new JsonSettingsStore(path).LoadAsync();
+
+        Assert.Equal(20, loaded.SchemaVersion);
+        Assert.Equal(SubtitleSizePreset.Large, loaded.Appearance.SizePreset);
+        Assert.Equal("", loaded.InstallationId);
+        Assert.Equal("zh-CN", loaded.UiLanguage);
+        Assert.Equal("en", loaded.RecognitionLanguage);
+    }
+
+    [Fact]
     public async Task SavesFromSeveralPlacesAtOnceLeaveOneWholeFile()
     {
         var path = Path.Combine(_folder, "settings.json");
         var store = new JsonSettingsStore(path);
-        var saved = Enumerable.Range(0, 16).Select(index => new AppSettings { UiLanguage = $"lang-{index}" }).ToArray();
+        var saved = Enumerable.Range(0, 16).Select(index => new AppSettings { AudioDeviceId = $"device-{index}", TranslationEnabled = false }).ToArray();
 
         await Task.WhenAll(saved.Select(settings => Task.Run(() => store.SaveAsync(settings))));
 
