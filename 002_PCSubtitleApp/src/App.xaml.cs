@@ -2305,8 +2305,9 @@ public partial class App : System.Windows.Application
 
     private async Task RecoverFromDeviceChangeAsync()
     {
+        var userPaused = _userPaused;
         await StopRecognitionAsync();
-        if (Settings.AutoStartRecognition && !_userPaused)
+        if (Settings.AutoStartRecognition && !userPaused)
             await TryAutoStartRecognitionAsync();
     }
     private void TryCapturePhase3SuccessScreenshot(BackendSubtitleEvent subtitle)

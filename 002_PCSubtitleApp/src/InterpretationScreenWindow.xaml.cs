@@ -895,6 +895,10 @@ public partial class InterpretationScreenWindow : Window
                 BackendSessionState.Connecting or BackendSessionState.Reconnecting
                     => ("OverlayStatusConnecting", "RecognitionConnecting", waiting),
                 BackendSessionState.Failed => ("OverlayStatusFailed", "RecognitionError", failed),
+                BackendSessionState.RecognitionServerNotConfigured
+                    => ("OverlayStatusNotConfigured", "RecognitionServerNotConfigured", waiting),
+                BackendSessionState.UnsupportedLanguage
+                    => ("OverlayStatusFailed", "UnsupportedOfficialSpeechLanguage", failed),
                 _ => ("OverlayStatusPaused", "RecognitionPaused", idle)
             };
         }

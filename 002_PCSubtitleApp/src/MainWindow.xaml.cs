@@ -865,6 +865,10 @@ public partial class MainWindow : Window
                 => ("OverlayStatusConnecting", "RecognitionConnecting", Color.FromRgb(245, 190, 60)),
             BackendSessionState.Failed
                 => ("OverlayStatusFailed", "RecognitionError", Color.FromRgb(239, 86, 105)),
+            BackendSessionState.RecognitionServerNotConfigured
+                => ("OverlayStatusNotConfigured", "RecognitionServerNotConfigured", Color.FromRgb(245, 190, 60)),
+            BackendSessionState.UnsupportedLanguage
+                => ("OverlayStatusFailed", "UnsupportedOfficialSpeechLanguage", Color.FromRgb(239, 86, 105)),
             _ => ("OverlayStatusPaused", "RecognitionPaused", Color.FromRgb(148, 163, 184))
         };
         var detailKey2 = _backendMessageKey ?? stateDetailKey;

@@ -32,6 +32,7 @@ public partial class SettingsWindow : Window
     private readonly AboutVersionInfo _version = AboutVersionReader.Read(typeof(App).Assembly);
     private AppSettings _settings;
     private bool _loading;
+    private bool _closed;
 
     public SettingsWindow(AppSettings settings, WindowsAudioCaptureService audioCapture)
     {
@@ -52,6 +53,8 @@ public partial class SettingsWindow : Window
         Closed += (_, _) =>
         {
             _sliderCommitTimer.Stop();
+            _closed = true;
+            _ = _audioCapture.SetLevelMonitoringEnabledAsync(false);
             _audioCapture.LevelChanged -= OnAudioLevelChanged;
             _audioCapture.StatusChanged -= OnAudioStatusChanged;
             _audioCapture.DevicesChanged -= OnAudioDevicesChanged;
@@ -246,6 +249,14 @@ public partial class SettingsWindow : Window
     {
         AudioDeviceCombo.IsEnabled = FollowDefaultDeviceCheck.IsChecked != true;
         CommitSettings();
+        _ = RefreshLevelMonitoringAsync();
+    }
+
+    private void OnAudioDeviceChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (_loading) return;
+        CommitSettings();
+        _ = RefreshLevelMonitoringAsync();
     }
 
     private void OnStartWithWindowsClick(object sender, RoutedEventArgs e)
@@ -504,7 +515,8 @@ public partial class SettingsWindow : Window
     }
 
     /// <summary>
-    /// Lists the devices of the chosen source and selects the saved one.
+    /// Lists the devices of the chosen source, selects the saved one and moves the level monitor to
+    /// the chosen device.
     /// </summary>
     private async Task RefreshDevicesAsync()
     {
@@ -522,6 +534,21 @@ public partial class SettingsWindow : Window
         {
             _loading = false;
         }
+        await RefreshLevelMonitoringAsync();
+    }
+
+    /// <summary>
+    /// Runs the level monitor on the source and device chosen in the form, so that the meter moves
+    /// while recognition is not capturing; closing the window turns it off.
+    /// </summary>
+    private async Task RefreshLevelMonitoringAsync()
+    {
+        if (_closed) return;
+        var followDefault = FollowDefaultDeviceCheck.IsChecked == true;
+        await _audioCapture.SetLevelMonitoringEnabledAsync(true, new AudioDeviceSelection(
+            SelectedNumber(AudioSourceCombo, _settings.AudioSource),
+            followDefault ? null : SelectedTag(AudioDeviceCombo),
+            followDefault));
     }
 
     private void OnAudioDevicesChanged(object? sender, EventArgs e) =>
