@@ -249,14 +249,6 @@ public partial class SettingsWindow : Window
     {
         AudioDeviceCombo.IsEnabled = FollowDefaultDeviceCheck.IsChecked != true;
         CommitSettings();
-        _ = RefreshLevelMonitoringAsync();
-    }
-
-    private void OnAudioDeviceChanged(object sender, SelectionChangedEventArgs e)
-    {
-        if (_loading) return;
-        CommitSettings();
-        _ = RefreshLevelMonitoringAsync();
     }
 
     private void OnStartWithWindowsClick(object sender, RoutedEventArgs e)
@@ -539,7 +531,8 @@ public partial class SettingsWindow : Window
 
     /// <summary>
     /// Runs the level monitor on the source and device chosen in the form, so that the meter moves
-    /// while recognition is not capturing; closing the window turns it off.
+    /// while recognition is not capturing. A saved change comes back through ApplyExternalSettings,
+    /// after App has stopped capture for it, so it lands here too; closing the window turns it off.
     /// </summary>
     private async Task RefreshLevelMonitoringAsync()
     {
