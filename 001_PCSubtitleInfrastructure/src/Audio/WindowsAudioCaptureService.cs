@@ -1316,9 +1316,14 @@ public sealed class WindowsAudioCaptureService : IAudioCaptureService, IAsyncDis
             if (string.IsNullOrWhiteSpace(defaultDeviceId))
             {
                 await StopCaptureResourcesAsync().ConfigureAwait(false);
-                PublishStatus(
-                    AudioCaptureState.DeviceUnavailable,
-                    "AudioStatusDefaultUnavailable");
+                // A user's pause is kept: ResumeAsync reopens the recorder, and a default that
+                // comes back meanwhile is only recorded (see below).
+                if (Status.State != AudioCaptureState.Paused)
+                {
+                    PublishStatus(
+                        AudioCaptureState.DeviceUnavailable,
+                        "AudioStatusDefaultUnavailable");
+                }
                 LevelChanged?.Invoke(this, new AudioLevel(0, 0));
                 _logger.Warning(
                     "audio.default_switch_waiting",
