@@ -120,7 +120,7 @@ public static class InterpretationLineLayout
         var punctuation = SubtitleTextSegmentation.TextElements(text).Count(
             element => element.Length > 0 &&
                 !char.IsWhiteSpace(element[0]) &&
-                !char.IsAsciiLetterOrDigit(element[0]));
+                !char.IsLetterOrDigit(element[0]));
         // Orphan when narrower than 20% of the width (under 60 at width 300), a lone English word,
         // or one to three punctuation elements with no English word.
         return measure(text) < maximumWidth * 0.2 ||

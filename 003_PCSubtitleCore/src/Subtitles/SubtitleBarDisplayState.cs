@@ -148,14 +148,16 @@ public sealed class SubtitleBarDisplayState
             return;
         }
         // FirstVisibleAt and PairedVisibleAt are set only on the first applied write. HoldUntil is
-        // set once, when the pair first shows, so later edits do not extend it.
+        // set once, when the pair first shows, so later edits do not extend it. A line that is
+        // exiting stays Exiting, so its CompleteExit still promotes the pending line.
         var snapshot = _current.Snapshot with { FirstVisibleAt = _current.Snapshot.FirstVisibleAt ?? appliedAt };
         if (snapshot.OriginalSnapshot.Length > 0 && snapshot.TranslationSnapshot.Length > 0)
         {
             var hold = CalculateReadableHoldMilliseconds(snapshot.OriginalSnapshot, snapshot.TranslationSnapshot);
             snapshot = snapshot with
             {
-                Lifecycle = SubtitleBarGroupLifecycle.ReadableHold,
+                Lifecycle = snapshot.Lifecycle == SubtitleBarGroupLifecycle.Exiting
+                    ? SubtitleBarGroupLifecycle.Exiting : SubtitleBarGroupLifecycle.ReadableHold,
                 PairedVisibleAt = snapshot.PairedVisibleAt ?? appliedAt,
                 HoldUntil = snapshot.PairedVisibleAt is null ? appliedAt.AddMilliseconds(hold) : snapshot.HoldUntil
             };
@@ -169,7 +171,10 @@ public sealed class SubtitleBarDisplayState
         // queued, the current line stays.
         if (_current is null || _pending is null) return null;
         if (_current.Snapshot.Lifecycle == SubtitleBarGroupLifecycle.Exiting) return null;
-        if (!_current.Snapshot.HoldUntil.HasValue || now < _current.Snapshot.HoldUntil.Value) return null;
+        // A line that never paired is held for its readable time from when it first showed.
+        var holdUntil = _current.Snapshot.HoldUntil ?? _current.Snapshot.FirstVisibleAt?.AddMilliseconds(
+            CalculateReadableHoldMilliseconds(_current.Snapshot.OriginalSnapshot, _current.Snapshot.TranslationSnapshot));
+        if (!holdUntil.HasValue || now < holdUntil.Value) return null;
         // Even after HoldUntil, the line stays at least the minimum hold after it first showed
         // paired. That early attempt is counted.
         if (_current.Snapshot.PairedVisibleAt is { } paired && (now - paired).TotalMilliseconds < MinimumReadableHoldMilliseconds)

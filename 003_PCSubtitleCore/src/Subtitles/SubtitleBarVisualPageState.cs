@@ -42,7 +42,8 @@ public sealed class SubtitleBarVisualPageState
         // The hold ends 320 ms after the pair first became visible. Pairs shown at 12.000 s may
         // leave from 12.320 s.
         var holdUntil = _currentPage.Snapshot.HoldUntil ?? pairedVisibleAt?.AddMilliseconds(MaximumInitialStabilityMilliseconds);
-        _currentPage.Snapshot = _currentPage.Snapshot with { FirstVisibleAt = firstVisibleAt, PairedVisibleAt = pairedVisibleAt, HoldUntil = holdUntil, Lifecycle = _currentPage.PairedSegments.Count > 0 ? SubtitleBarGroupLifecycle.Paired : SubtitleBarGroupLifecycle.Collecting };
+        // A page that is exiting stays Exiting, so its CompleteExit still promotes the queue.
+        _currentPage.Snapshot = _currentPage.Snapshot with { FirstVisibleAt = firstVisibleAt, PairedVisibleAt = pairedVisibleAt, HoldUntil = holdUntil, Lifecycle = _currentPage.Snapshot.Lifecycle == SubtitleBarGroupLifecycle.Exiting ? SubtitleBarGroupLifecycle.Exiting : _currentPage.PairedSegments.Count > 0 ? SubtitleBarGroupLifecycle.Paired : SubtitleBarGroupLifecycle.Collecting };
         if (_currentPage.Snapshot.HoldUntil is { } deadline)
         {
             // The hold start is recorded once, until RecordDequeued zeroes it.
@@ -212,7 +213,8 @@ public sealed class SubtitleBarVisualPageState
             // queued. The page text is rebuilt without it. The blocked reason records whether the
             // original row would overflow or the translation rows are the limit.
             if(!fits){_currentPage.PairedSegments.Remove(paired);Rebuild(_currentPage);_currentPage.TranslationFull=isTranslationPageFull(_currentPage.TranslationText);if(wouldOriginalOverflow?.Invoke(prefixOriginal,paired.Original,paired.Translation)==true){_pageBlockedByOriginalOverflowTotal++;_blockedReason="OriginalWouldOverflow";}else{_pageBlockedByTranslationRowsTotal++;_blockedReason="WaitingForTranslationRows";}EnqueuePending(paired,now);return null;}
-            Rebuild(_currentPage);_currentPage.TranslationFull=isTranslationPageFull(_currentPage.TranslationText);_currentPage.Snapshot=Snapshot(_currentPage,false,SubtitleBarGroupLifecycle.Paired);_latestCurrentPageSequence=Math.Max(_latestCurrentPageSequence,value.DiagnosticSequence);_partialReplacedInPlace++;_blockedReason="None";
+            // A revision during the exit animation keeps the page Exiting.
+            Rebuild(_currentPage);_currentPage.TranslationFull=isTranslationPageFull(_currentPage.TranslationText);_currentPage.Snapshot=Snapshot(_currentPage,false,_currentPage.Snapshot.Lifecycle==SubtitleBarGroupLifecycle.Exiting?SubtitleBarGroupLifecycle.Exiting:SubtitleBarGroupLifecycle.Paired);_latestCurrentPageSequence=Math.Max(_latestCurrentPageSequence,value.DiagnosticSequence);_partialReplacedInPlace++;_blockedReason="None";
             return CreateUpdate(_currentPage.Snapshot,value,now,SubtitleBarPageMutation.RevisePairedTail,paired.Original,paired.Translation,false,reason);
         }
         // Queued segments are the same objects that were just mutated, so the queue already holds
