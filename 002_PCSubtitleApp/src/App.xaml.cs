@@ -1307,6 +1307,9 @@ public partial class App : System.Windows.Application
     public async Task StartAudioCaptureAsync()
     {
         var cancellationSource = new CancellationTokenSource();
+        // The token is taken now: a newer start cancels and disposes this source, and a token
+        // read from a disposed source would throw ObjectDisposedException instead of cancelling.
+        var cancellationToken = cancellationSource.Token;
         lock (_recognitionStartCancellationGate)
         {
             _recognitionStartCancellation?.Cancel();
@@ -1321,7 +1324,7 @@ public partial class App : System.Windows.Application
         try
         {
             ObjectDisposedException.ThrowIf(IsExiting, this);
-            cancellationSource.Token.ThrowIfCancellationRequested();
+            cancellationToken.ThrowIfCancellationRequested();
             if (RecognitionEndpoint.ValidateHost(Settings.RecognitionServerHost, out _) !=
                 RecognitionHostValidationError.None)
             {
@@ -1347,8 +1350,8 @@ public partial class App : System.Windows.Application
                 {
                     var microphones = await Task.Run(() =>
                         WindowsAudioEndpointEnumerator.GetCaptureDevices(),
-                        cancellationSource.Token);
-                    cancellationSource.Token.ThrowIfCancellationRequested();
+                        cancellationToken);
+                    cancellationToken.ThrowIfCancellationRequested();
                     device = microphones.FirstOrDefault(candidate =>
                         string.Equals(candidate.Id, Settings.AudioDeviceId, StringComparison.OrdinalIgnoreCase))
                         ?? AudioDeviceDescriptor.DefaultMicrophone;
@@ -1371,12 +1374,12 @@ public partial class App : System.Windows.Application
             gateHeld = false;
             try
             {
-                await _audioCapture!.BeginFormatDiscoveryAsync(device, cancellationSource.Token);
+                await _audioCapture!.BeginFormatDiscoveryAsync(device, cancellationToken);
                 var options = await _offlineLicenseService!.CreateSignedSessionOptionsAsync(
-                    CreateSessionOptions(), cancellationSource.Token);
+                    CreateSessionOptions(), cancellationToken);
                 var credentialStore = new WindowsCredentialRecognitionClientParameterStore();
                 var validator = new RecognitionClientParameterValidator();
-                var parameters = await Task.Run(() => credentialStore.Load(), cancellationSource.Token);
+                var parameters = await Task.Run(() => credentialStore.Load(), cancellationToken);
                 if (parameters?.IsComplete != true)
                 {
                     var provisioning = new EmbeddedRecognitionCredentialProvisioner(
@@ -1388,7 +1391,7 @@ public partial class App : System.Windows.Application
                         throw new RecognitionBackendAuthenticationException(
                             validationFailure ?? RecognitionParameterValidationFailure.Missing);
                     }
-                    parameters = await Task.Run(() => credentialStore.Load(), cancellationSource.Token);
+                    parameters = await Task.Run(() => credentialStore.Load(), cancellationToken);
                 }
                 if (!validator.TryValidate(parameters, out var validatedFailure))
                     throw new RecognitionBackendAuthenticationException(
@@ -1423,8 +1426,8 @@ public partial class App : System.Windows.Application
                 // callbacks pass the ReferenceEquals(sender, ActiveBackendSession) checks while it
                 // is starting.
                 _backendSession = session;
-                await _backendSession.StartAsync(options, cancellationSource.Token);
-                await _audioCapture.StartAsync(device, cancellationSource.Token);
+                await _backendSession.StartAsync(options, cancellationToken);
+                await _audioCapture.StartAsync(device, cancellationToken);
                 // A cancel that arrives while capture is starting is still honoured here: capture
                 // is stopped and the new session disposed instead of being left running.
                 if (cancellationSource.IsCancellationRequested)

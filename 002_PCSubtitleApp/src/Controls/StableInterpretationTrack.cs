@@ -111,11 +111,12 @@ internal sealed class StableInterpretationTrack
                 line = _rows[^1];
             }
 
-            // Leading whitespace on a fresh row is dropped but still advances the cursor, keeping
-            // Start offsets aligned with the source text.
+            // Leading whitespace on a fresh row is dropped but still advances the cursor and the
+            // row's Start, keeping Start offsets aligned with the source text.
             if (line.Text.Length == 0 && string.IsNullOrWhiteSpace(unit))
             {
                 cursor += unit.Length;
+                _rows[^1] = line with { Start = cursor };
                 continue;
             }
 
