@@ -3,7 +3,7 @@ using System;
 namespace PCSubtitle.Core.Models;
 
 /// <summary>
-/// The PC->subtitle service audio PCM format. Fields are <b>mandatory</b> (PC-B1):
+/// The PC->subtitle service audio PCM format. Fields are <b>mandatory</b>:
 /// every <see cref="BackendSessionOptions"/> must carry an explicit, self-consistent
 /// format so the 16 kHz / mono / little-endian int16 contract is asserted rather than
 /// assumed.
@@ -46,27 +46,27 @@ public sealed record BackendSubtitleEvent(
     DateTimeOffset Timestamp)
 {
     /// <summary>
-    /// PCBD1-S2 (D2): app-local monotonic identity for this projected event. Assigned
+    /// App-local monotonic identity for this projected event. Assigned
     /// at the backend->application projection boundary and never supplied by the
     /// service. 0 until stamped.
     /// </summary>
     public long LocalEventSequence { get; init; }
 
     /// <summary>
-    /// PCBD1-S2 (D2): cumulative diagnostic event count, separate from both protocol
+    /// Cumulative diagnostic event count, separate from both protocol
     /// <see cref="Sequence"/> and <see cref="LocalEventSequence"/>. 0 until stamped.
     /// </summary>
     public long DiagnosticSequence { get; init; }
 
     /// <summary>
-    /// PCBD1-S2 (D4/D8): hex correlation hash of a well-formed protocol event's
+    /// Hex correlation hash of a well-formed protocol event's
     /// identity tuple (kind/text/final/seq/ts), for the compare reporter. Never a raw
     /// tuple, and never a protocol identity.
     /// </summary>
     public string ProtocolCorrelationHash { get; init; }
 
     /// <summary>
-    /// PCEN2-WP1B / D3 (PCEN2-D4, approved): source text captured
+    /// Source text captured
     /// <b>explicitly</b> by the backend projector for translation requests. This
     /// is NOT "whatever source happened to be rendered" - see
     /// <c>BackendStateProjector.BuildEventFromState</c> for the exact rule.
@@ -90,7 +90,7 @@ public sealed record BackendSubtitleEvent(
     public DateTimeOffset PacerEnqueuedAt { get; init; } = Timestamp;
 
     /// <summary>
-    /// EW-1: true only when this raw tick is a protocol-final source kind or a translation on
+    /// True only when this raw tick is a protocol-final source kind or a translation on
     /// the release path. Must NOT be derived from SubtitleRenderPolicy.
     /// </summary>
     public bool IsFinalPresentationStage { get; init; }
