@@ -106,7 +106,7 @@ public static class SettingsValidator
 
         return settings with
         {
-            SchemaVersion = 20,
+            SchemaVersion = AppSettings.CurrentSchemaVersion,
             InstallationId = NormalizeInstallationId(settings.InstallationId),
             UiLanguage = NormalizeValue(settings.UiLanguage, UiLanguages, "zh-CN"),
             RecognitionServerHost = NormalizeRecognitionServerHost(settings.RecognitionServerHost),
