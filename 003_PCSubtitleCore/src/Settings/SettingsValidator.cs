@@ -42,7 +42,7 @@ public static class SettingsValidator
     {
         // Compared before the merge because the result takes proposed's preset, so afterwards the
         // two can no longer be told apart.
-        var hasReviewedPositionChange = current.Appearance.PositionPreset != proposed.Appearance.PositionPreset;
+        var positionPresetChanged = current.Appearance.PositionPreset != proposed.Appearance.PositionPreset;
 
         return proposed with
         {
@@ -53,8 +53,8 @@ public static class SettingsValidator
             TranslationEnabled = current.TranslationEnabled,
             Appearance = proposed.Appearance with
             {
-                Left = hasReviewedPositionChange ? null : current.Appearance.Left,
-                Top = hasReviewedPositionChange ? null : current.Appearance.Top
+                Left = positionPresetChanged ? null : current.Appearance.Left,
+                Top = positionPresetChanged ? null : current.Appearance.Top
             },
             InterpretationScreen = proposed.InterpretationScreen with
             {
