@@ -28,9 +28,9 @@ public sealed class SubtitlePresentationPacer
 
     public SubtitlePresentationPacer(TimeProvider? timeProvider = null)
     {
-        var holder = timeProvider ?? TimeProvider.System;
-        _original = new Track(BackendSubtitleKind.Original, holder);
-        _translation = new Track(BackendSubtitleKind.Translation, holder);
+        var provider = timeProvider ?? TimeProvider.System;
+        _original = new Track(BackendSubtitleKind.Original, provider);
+        _translation = new Track(BackendSubtitleKind.Translation, provider);
     }
 
     public void Enqueue(BackendSubtitleEvent value) => TrackFor(value.Kind).Enqueue(value);
