@@ -57,12 +57,12 @@ public sealed class SubtitleBarDisplayState
 
     public SubtitleBarDisplayUpdate? Offer(BackendSubtitleEvent value, DateTimeOffset pairedAt)
     {
-        var normalized = value.Text ?? string.Empty;
+        var text = value.Text ?? string.Empty;
         var source = value.TranslationSourceText ?? string.Empty;
-        RecordPublicFlags(normalized, source);
+        RecordPublicFlags(text, source);
         // An event is empty only if its text is blank, unless it is a translation with source
         // text. A translation with a blank target but a source can still pair.
-        if (string.IsNullOrWhiteSpace(normalized) &&
+        if (string.IsNullOrWhiteSpace(text) &&
             (value.Kind != BackendSubtitleKind.Translation || string.IsNullOrWhiteSpace(source)))
         {
             _emptyUpdateIgnored++;
@@ -99,7 +99,7 @@ public sealed class SubtitleBarDisplayState
                 return null;
             }
             // This only sets diagnostic flags for "because" arriving under a new correlation.
-            if ((ContainsBecause(normalized) || ContainsBecause(source)) && (_current is not null || _pending is not null))
+            if ((ContainsBecause(text) || ContainsBecause(source)) && (_current is not null || _pending is not null))
             {
                 _becauseNewCorrelation = true;
                 _becauseRepeated = ContainsBecause(_current?.Snapshot.OriginalSnapshot ?? string.Empty) ||
