@@ -569,13 +569,13 @@ public sealed class WindowsAudioCaptureService : IAudioCaptureService, IAsyncDis
             // The recorder's stop and dispose are each bounded to 2 s, so up to 4 s is waited
             // here. If they take longer, the release keeps running in the background and the
             // method reports false instead of blocking the lifecycle gate forever.
-            var rendererReleaseTask = ReleaseRecorderAsync(recorder, previousCaptureGeneration);
+            var recorderReleaseTask = ReleaseRecorderAsync(recorder, previousCaptureGeneration);
             if (!await CompletesWithinAsync(
-                rendererReleaseTask,
+                recorderReleaseTask,
                 RecorderStopTimeout + RecorderDisposeTimeout).ConfigureAwait(false))
             {
                 resourcesReleased = false;
-                pendingReleases.Add(rendererReleaseTask);
+                pendingReleases.Add(recorderReleaseTask);
             }
         }
 
