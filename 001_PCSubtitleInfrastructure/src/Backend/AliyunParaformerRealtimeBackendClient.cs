@@ -76,7 +76,7 @@ public sealed class AliyunParaformerRealtimeBackendClient : IAsyncDisposable
             }
 
             var subtitle = _parser.Parse(message.Text!, DateTimeOffset.UtcNow, out var rejection);
-            if (rejection != AiGwV2FinalRejectionReason.None)
+            if (rejection != FinalFlagRejectionReason.None)
             {
                 logger.Warning("recognition.final_rejected", $"Reason={rejection}.");
             }

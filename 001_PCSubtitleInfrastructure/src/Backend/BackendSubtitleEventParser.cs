@@ -24,9 +24,9 @@ internal sealed class BackendSubtitleEventParser
     public BackendSubtitleEvent? Parse(
         string json,
         DateTimeOffset receivedAt,
-        out AiGwV2FinalRejectionReason rejection)
+        out FinalFlagRejectionReason rejection)
     {
-        rejection = AiGwV2FinalRejectionReason.None;
+        rejection = FinalFlagRejectionReason.None;
         using var document = ParseDocument(json);
         var root = document.RootElement;
         var kindText = ReadString(root, "kind");
@@ -52,7 +52,7 @@ internal sealed class BackendSubtitleEventParser
         }
 
         rejection = ReadFinal(root, out var isFinal);
-        if (rejection != AiGwV2FinalRejectionReason.None)
+        if (rejection != FinalFlagRejectionReason.None)
         {
             return null;
         }
@@ -86,21 +86,21 @@ internal sealed class BackendSubtitleEventParser
         };
     }
 
-    internal static AiGwV2FinalRejectionReason ReadFinal(JsonElement root, out bool isFinal)
+    internal static FinalFlagRejectionReason ReadFinal(JsonElement root, out bool isFinal)
     {
         isFinal = false;
         if (!root.TryGetProperty("final", out var final))
         {
-            return AiGwV2FinalRejectionReason.Missing;
+            return FinalFlagRejectionReason.Missing;
         }
 
         if (final.ValueKind is not (JsonValueKind.True or JsonValueKind.False))
         {
-            return AiGwV2FinalRejectionReason.InvalidType;
+            return FinalFlagRejectionReason.InvalidType;
         }
 
         isFinal = final.GetBoolean();
-        return AiGwV2FinalRejectionReason.None;
+        return FinalFlagRejectionReason.None;
     }
 
     internal static string? ReadString(JsonElement root, string name) =>

@@ -214,7 +214,7 @@ public sealed class RemoteTranscriptBackendSession : IAsyncDisposable
                 }
 
                 var subtitle = parser.Parse(message.Text!, DateTimeOffset.UtcNow, out var rejection);
-                if (rejection != AiGwV2FinalRejectionReason.None)
+                if (rejection != FinalFlagRejectionReason.None)
                 {
                     _logger.Warning("transcript.final_rejected", $"Reason={rejection}.");
                 }

@@ -13,16 +13,16 @@ public class BackendRulesTests
         var now = DateTimeOffset.UtcNow;
 
         Assert.Null(parser.Parse("""{"kind":"asr","text":"a","seq":1}""", now, out var missing));
-        Assert.Equal(AiGwV2FinalRejectionReason.Missing, missing);
+        Assert.Equal(FinalFlagRejectionReason.Missing, missing);
         Assert.Null(parser.Parse("""{"kind":"asr","text":"a","final":"true","seq":1}""", now, out var text));
-        Assert.Equal(AiGwV2FinalRejectionReason.InvalidType, text);
+        Assert.Equal(FinalFlagRejectionReason.InvalidType, text);
         Assert.Null(parser.Parse("""{"kind":"trans","text":"a","final":1,"seq":1}""", now, out var number));
-        Assert.Equal(AiGwV2FinalRejectionReason.InvalidType, number);
+        Assert.Equal(FinalFlagRejectionReason.InvalidType, number);
 
         parser.Parse("""{"kind":"asr","text":"hallo","final":true,"seq":7,"ts":1000}""", now, out _);
         parser.Parse("""{"kind":"asr","text":"neu","final":false,"seq":8}""", now, out _);
         var translation = parser.Parse("""{"kind":"trans","text":"hello","final":true,"seq":7}""", now, out var accepted);
-        Assert.Equal(AiGwV2FinalRejectionReason.None, accepted);
+        Assert.Equal(FinalFlagRejectionReason.None, accepted);
         Assert.Equal((BackendSubtitleKind.Translation, "hello", true, 7L), (translation!.Kind, translation.Text, translation.IsFinal, translation.Sequence!.Value));
         Assert.Equal("hallo", translation.TranslationSourceText);
         Assert.Equal("hallo", parser.Parse("""{"kind":"trans","text":"x","final":true}""", now, out _)!.TranslationSourceText);

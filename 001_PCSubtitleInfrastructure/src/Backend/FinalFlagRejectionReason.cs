@@ -5,7 +5,7 @@ namespace PCSubtitle.Infrastructure.Backend;
 /// <summary>
 /// None means the final result was accepted.
 /// </summary>
-internal enum AiGwV2FinalRejectionReason
+internal enum FinalFlagRejectionReason
 {
     None,
     Missing,
