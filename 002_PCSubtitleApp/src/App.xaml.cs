@@ -41,10 +41,10 @@ public partial class App : System.Windows.Application
     private StartupWindow? _startupWindow;
     private System.Diagnostics.Stopwatch? _startupStopwatch;
     private readonly DispatcherTimer _autoRetryTimer = new() { Interval = TimeSpan.FromSeconds(5) };
-    private bool _phase3LiveAcceptance;
-    private string? _phase3ScreenshotPath;
-    private string? _phase3PausedScreenshotPath;
-    private bool _phase3ScreenshotNeedsTranslation;
+    private bool _liveAcceptance;
+    private string? _liveAcceptanceScreenshotPath;
+    private string? _liveAcceptancePausedScreenshotPath;
+    private bool _liveAcceptanceScreenshotNeedsTranslation;
     private string? _audioLevelAcceptanceScreenshotPath;
     private string? _originalProtectionScreenshotDirectory;
     private readonly SemaphoreSlim _recognitionLifecycleGate = new(1, 1);
@@ -205,7 +205,7 @@ public partial class App : System.Windows.Application
         _autoRetryTimer.Tick += async (_, _) => await TryAutoStartRecognitionAsync();
         OverlayWindow.ApplySettings(Settings);
         InterpretationWindow.ApplySettings(Settings);
-        if (TryStartPhase3LiveAcceptance(e.Args))
+        if (TryStartLiveAcceptance(e.Args))
         {
             await CloseStartupWindowAsync();
             return;
@@ -317,10 +317,10 @@ public partial class App : System.Windows.Application
         window.Activate();
     }
 
-    private bool TryStartPhase3LiveAcceptance(string[] args)
+    private bool TryStartLiveAcceptance(string[] args)
     {
         if (!args.Contains("--phase3-live-acceptance", StringComparer.Ordinal)) return false;
-        _phase3LiveAcceptance = true;
+        _liveAcceptance = true;
         if (args.Contains("--acceptance-audio=microphone", StringComparer.Ordinal))
             Settings = Settings with { AudioSource = AudioSourceKind.Microphone, AudioDeviceId = null };
         else if (args.Contains("--acceptance-audio=system", StringComparer.Ordinal))
@@ -336,12 +336,12 @@ public partial class App : System.Windows.Application
             Settings = Settings with { TranslationEnabled = false, TranslationTargetLanguage = "none" };
             OverlayWindow.ApplySettings(Settings);
         }
-        _phase3ScreenshotPath = args.FirstOrDefault(value =>
+        _liveAcceptanceScreenshotPath = args.FirstOrDefault(value =>
             value.StartsWith("--acceptance-screenshot=", StringComparison.Ordinal))?[
                 "--acceptance-screenshot=".Length..];
-        _phase3ScreenshotNeedsTranslation = args.Contains("--acceptance-require-translation",
+        _liveAcceptanceScreenshotNeedsTranslation = args.Contains("--acceptance-require-translation",
             StringComparer.Ordinal);
-        _phase3PausedScreenshotPath = args.FirstOrDefault(value =>
+        _liveAcceptancePausedScreenshotPath = args.FirstOrDefault(value =>
             value.StartsWith("--acceptance-paused-screenshot=", StringComparison.Ordinal))?[
                 "--acceptance-paused-screenshot=".Length..];
         _audioLevelAcceptanceScreenshotPath = args.FirstOrDefault(value =>
@@ -364,7 +364,7 @@ public partial class App : System.Windows.Application
         if (args.Contains("--acceptance-open-audio-settings", StringComparer.Ordinal))
             _ = Dispatcher.BeginInvoke(async () => await RunAudioLevelAcceptanceAsync(args));
         if (args.Contains("--acceptance-lifecycle-smoke", StringComparer.Ordinal))
-            _ = Dispatcher.BeginInvoke(RunPhase3LifecycleSmokeAsync);
+            _ = Dispatcher.BeginInvoke(RunLifecycleSmokeAsync);
         var screenshotDirectoryArgument = args.FirstOrDefault(value => value.StartsWith(
             "--acceptance-subtitle-preview-screenshot-dir=", StringComparison.Ordinal));
         if (screenshotDirectoryArgument is not null)
@@ -525,15 +525,15 @@ public partial class App : System.Windows.Application
             $"CloseReopen={closeReopenPassed};PauseZero={pauseZeroPassed};Resume={resumePassed}.");
     }
 
-    private async void RunPhase3LifecycleSmokeAsync()
+    private async void RunLifecycleSmokeAsync()
     {
         await Task.Delay(TimeSpan.FromSeconds(12));
         await PauseAudioCaptureAsync();
         _logger.Information("recognition.acceptance_lifecycle", "Pause completed; audio sink detached.");
-        if (!string.IsNullOrWhiteSpace(_phase3PausedScreenshotPath))
+        if (!string.IsNullOrWhiteSpace(_liveAcceptancePausedScreenshotPath))
         {
-            var pausedPath = _phase3PausedScreenshotPath;
-            _phase3PausedScreenshotPath = null;
+            var pausedPath = _liveAcceptancePausedScreenshotPath;
+            _liveAcceptancePausedScreenshotPath = null;
             await Task.Delay(400);
             AcceptanceScreenshotService.Save(OverlayWindow, pausedPath);
         }
@@ -1503,7 +1503,7 @@ public partial class App : System.Windows.Application
                 _visibleBackendState = BackendSessionState.Failed;
                 _visibleBackendMessageKey = messageKey;
                 _settingsWindow?.UpdateRecognitionFailure(messageKey);
-                CapturePhase3FailureScreenshot();
+                CaptureLiveAcceptanceFailureScreenshot();
             }
             finally
             {
@@ -1892,7 +1892,7 @@ public partial class App : System.Windows.Application
                 $"Kind={update.Kind};LocalSeq={update.LocalEventSequence};" +
                 $"Correlation={update.ProtocolCorrelationHash ?? "none"};Final={update.IsFinal};VisibleChars={update.Text.Length};" +
                 $"VisibleAt={visibleAt:O};ReceiveToVisibleMs={ElapsedMilliseconds(update.ProtocolReceivedAt, visibleAt)}.");
-            TryCapturePhase3SuccessScreenshot(update);
+            TryCaptureLiveAcceptanceSuccessScreenshot(update);
         }
     }
 
@@ -2313,15 +2313,15 @@ public partial class App : System.Windows.Application
         if (Settings.AutoStartRecognition && !userPaused)
             await TryAutoStartRecognitionAsync();
     }
-    private void TryCapturePhase3SuccessScreenshot(BackendSubtitleEvent subtitle)
+    private void TryCaptureLiveAcceptanceSuccessScreenshot(BackendSubtitleEvent subtitle)
     {
-        if (!_phase3LiveAcceptance || string.IsNullOrWhiteSpace(_phase3ScreenshotPath) || !subtitle.IsFinal)
+        if (!_liveAcceptance || string.IsNullOrWhiteSpace(_liveAcceptanceScreenshotPath) || !subtitle.IsFinal)
             return;
-        if (_phase3ScreenshotNeedsTranslation &&
+        if (_liveAcceptanceScreenshotNeedsTranslation &&
             subtitle.Kind != BackendSubtitleKind.Translation) return;
-        if (!_phase3ScreenshotNeedsTranslation && subtitle.Kind != BackendSubtitleKind.Original) return;
-        var path = _phase3ScreenshotPath;
-        _phase3ScreenshotPath = null;
+        if (!_liveAcceptanceScreenshotNeedsTranslation && subtitle.Kind != BackendSubtitleKind.Original) return;
+        var path = _liveAcceptanceScreenshotPath;
+        _liveAcceptanceScreenshotPath = null;
         _ = Dispatcher.BeginInvoke(async () =>
         {
             await Task.Delay(400);
@@ -2329,11 +2329,11 @@ public partial class App : System.Windows.Application
         });
     }
 
-    private void CapturePhase3FailureScreenshot()
+    private void CaptureLiveAcceptanceFailureScreenshot()
     {
-        if (!_phase3LiveAcceptance || string.IsNullOrWhiteSpace(_phase3ScreenshotPath)) return;
-        var path = _phase3ScreenshotPath;
-        _phase3ScreenshotPath = null;
+        if (!_liveAcceptance || string.IsNullOrWhiteSpace(_liveAcceptanceScreenshotPath)) return;
+        var path = _liveAcceptanceScreenshotPath;
+        _liveAcceptanceScreenshotPath = null;
         _ = Dispatcher.BeginInvoke(async () =>
         {
             await Task.Delay(400);
