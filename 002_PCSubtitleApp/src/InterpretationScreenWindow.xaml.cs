@@ -606,11 +606,11 @@ public partial class InterpretationScreenWindow : Window
         WatermarkPanel.Visibility = branding.IsWatermarkEnabled && (logo is not null || companyName.Length > 0)
             ? Visibility.Visible
             : Visibility.Collapsed;
-        // Strengths by number: 0 is the faintest, 2 the strongest, anything else the middle.
-        WatermarkPanel.Opacity = (int)branding.WatermarkStrength switch
+        // Subtle is the faintest, Strong the strongest, anything else the middle.
+        WatermarkPanel.Opacity = branding.WatermarkStrength switch
         {
-            0 => 0.3,
-            2 => 0.8,
+            WatermarkStrength.Subtle => 0.3,
+            WatermarkStrength.Strong => 0.8,
             _ => 0.5
         };
         BackgroundImage.Source = branding.IsBackgroundImageEnabled && branding.BackgroundImageFileName is { } name
