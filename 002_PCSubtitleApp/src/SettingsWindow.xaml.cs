@@ -309,7 +309,7 @@ public partial class SettingsWindow : Window
         var error = _logoService.Import(path);
         LogoImportText.SetResourceReference(TextBlock.TextProperty, $"BrandImport{error}");
         if (error != BrandLogoImportError.None) return;
-        _settings = _settings with { Branding = _settings.Branding with { LogoFileName = "logo.png" } };
+        _settings = _settings with { Branding = _settings.Branding with { LogoFileName = BrandLogoService.LogoFileName } };
         CommitSettings();
     }
 

@@ -92,7 +92,7 @@ public partial class SubtitleBarBrandingView : UserControl
     {
         // Only the stored name logo.png is checked on disk; any other name gets an identity
         // without file metadata.
-        if (!string.Equals(logoFileName, "logo.png",
+        if (!string.Equals(logoFileName, BrandLogoService.LogoFileName,
                 StringComparison.OrdinalIgnoreCase))
             return new LogoFileIdentity(logoFileName, false, 0, 0);
 
