@@ -856,7 +856,7 @@ public partial class MainWindow : Window
             StateDot.Fill = new SolidColorBrush(Color.FromRgb(245, 190, 60));
             return;
         }
-        var (titleKey2, stateDetailKey, dotColor2) = _backendState switch
+        var (stateTitleKey, stateDetailKey, stateDotColor) = _backendState switch
         {
             BackendSessionState.Connected or BackendSessionState.Recognizing
                 or BackendSessionState.ActiveCapturing or BackendSessionState.Finalizing
@@ -871,11 +871,11 @@ public partial class MainWindow : Window
                 => ("OverlayStatusFailed", "UnsupportedOfficialSpeechLanguage", Color.FromRgb(239, 86, 105)),
             _ => ("OverlayStatusPaused", "RecognitionPaused", Color.FromRgb(148, 163, 184))
         };
-        var detailKey2 = _backendMessageKey ?? stateDetailKey;
-        StateText.Text = LocalizationService.Get(titleKey2);
-        StateText.ToolTip = LocalizationService.Get(detailKey2);
-        StateDot.ToolTip = LocalizationService.Get(detailKey2);
-        StateDot.Fill = new SolidColorBrush(dotColor2);
+        var toolTipKey = _backendMessageKey ?? stateDetailKey;
+        StateText.Text = LocalizationService.Get(stateTitleKey);
+        StateText.ToolTip = LocalizationService.Get(toolTipKey);
+        StateDot.ToolTip = LocalizationService.Get(toolTipKey);
+        StateDot.Fill = new SolidColorBrush(stateDotColor);
     }
 
     private void OnOverlayMouseEnter(object sender, MouseEventArgs e)
