@@ -34,8 +34,8 @@ public partial class MainWindow : Window
     private readonly BilingualPairUiSlot _bilingualPairUiSlot = new();
     private readonly OriginalFinalVisibilityProtection _originalFinalProtection = new();
     private BackendSessionState _backendState;
-    private string? _originalResourceKey;
-    private string? _translationResourceKey;
+    private string? _latestOriginalText;
+    private string? _latestTranslationText;
     private string? _backendMessageKey;
     private bool _applyingSettings;
     private bool _placementInitialized;
@@ -107,11 +107,11 @@ public partial class MainWindow : Window
         // row.
         if (effectiveDisplayMode == SubtitleDisplayMode.TranslationOnly)
         {
-            _originalResourceKey = null;
+            _latestOriginalText = null;
         }
         if (effectiveDisplayMode == SubtitleDisplayMode.OriginalOnly)
         {
-            _translationResourceKey = null;
+            _latestTranslationText = null;
         }
 
         var originalFontSize
@@ -259,11 +259,11 @@ public partial class MainWindow : Window
         // fields reflect the last received snapshot.
         if (subtitleEvent.Kind == BackendSubtitleKind.Original)
         {
-            _originalResourceKey = subtitleEvent.Text;
+            _latestOriginalText = subtitleEvent.Text;
         }
         else
         {
-            _translationResourceKey = subtitleEvent.Text;
+            _latestTranslationText = subtitleEvent.Text;
         }
 
         var now = DateTimeOffset.UtcNow;
@@ -678,8 +678,8 @@ public partial class MainWindow : Window
     {
         ClearPendingOriginalPartial();
         ClearPendingBilingualPair();
-        _originalResourceKey = null;
-        _translationResourceKey = null;
+        _latestOriginalText = null;
+        _latestTranslationText = null;
         _subtitleBarPresenter.Clear();
         SubtitleView.ClearAll();
     }
