@@ -2252,7 +2252,7 @@ public partial class App : System.Windows.Application
     public async Task OpenMeetingSelectionAsync(Window? owner = null)
     {
         if (Settings.SubtitleSourceMode != SubtitleSourceMode.RemoteSubtitles) return;
-        var parent = owner ?? (OverlayWindow.IsVisible ? OverlayWindow : (Window)InterpretationWindow);
+        var parent = owner ?? (OverlayWindow.IsVisible ? OverlayWindow : InterpretationWindow);
         var selection = new MeetingSelectionWindow(_meetingLookupService, _selectedMeetingTitle)
         { Owner = parent, WindowStartupLocation = WindowStartupLocation.CenterOwner, Topmost = true };
         if (selection.ShowDialog() == true && selection.SelectedMeeting is { } meeting)
