@@ -131,8 +131,7 @@ public partial class App : System.Windows.Application
             ? BuildAcceptanceInstanceName(instanceDiscriminator)
             : "Local\\PCSubtitle.Phase1.UIPrototype";
         _singleInstance = new SingleInstanceGuard(instanceName);
-        var isPrimary = _singleInstance.IsPrimaryInstance;
-        if (!isPrimary)
+        if (!_singleInstance.IsPrimaryInstance)
         {
             _singleInstance.NotifyPrimary();
             _singleInstance.Dispose();

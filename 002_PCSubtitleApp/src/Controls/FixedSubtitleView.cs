@@ -1076,9 +1076,8 @@ internal sealed class FixedSubtitleView : FrameworkElement
             // 测试探针的几何快照必须呈现同一状态，不能把末行折叠成无高度。
             var formatted = CreateFormattedText(string.IsNullOrEmpty(row.Text) ? " " : row.Text, fontSize, pixelsPerDip, Brushes.White);
             var width = string.IsNullOrEmpty(row.Text) ? 0 : formatted.WidthIncludingTrailingWhitespace;
-            var height = lineHeight;
             var y = trackTop + (index * lineHeight);
-            return new SubtitleGeometryRowSnapshot(row.Text, 0, y, width, height, formatted.Baseline);
+            return new SubtitleGeometryRowSnapshot(row.Text, 0, y, width, lineHeight, formatted.Baseline);
         }).ToArray();
     }
 
