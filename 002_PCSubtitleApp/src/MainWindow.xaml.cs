@@ -34,8 +34,8 @@ public partial class MainWindow : Window
     private readonly BilingualPairUiSlot _bilingualPairUiSlot = new();
     private readonly OriginalFinalVisibilityProtection _originalFinalProtection = new();
     private BackendSessionState _backendState;
-    private string? _originalResourceKey;
-    private string? _translationResourceKey;
+    private string? _latestOriginalText;
+    private string? _latestTranslationText;
     private string? _backendMessageKey;
     private bool _applyingSettings;
     private bool _placementInitialized;
@@ -107,11 +107,11 @@ public partial class MainWindow : Window
         // row.
         if (effectiveDisplayMode == SubtitleDisplayMode.TranslationOnly)
         {
-            _originalResourceKey = null;
+            _latestOriginalText = null;
         }
         if (effectiveDisplayMode == SubtitleDisplayMode.OriginalOnly)
         {
-            _translationResourceKey = null;
+            _latestTranslationText = null;
         }
 
         var originalFontSize
@@ -259,11 +259,11 @@ public partial class MainWindow : Window
         // fields reflect the last received snapshot.
         if (subtitleEvent.Kind == BackendSubtitleKind.Original)
         {
-            _originalResourceKey = subtitleEvent.Text;
+            _latestOriginalText = subtitleEvent.Text;
         }
         else
         {
-            _translationResourceKey = subtitleEvent.Text;
+            _latestTranslationText = subtitleEvent.Text;
         }
 
         var now = DateTimeOffset.UtcNow;
@@ -678,8 +678,8 @@ public partial class MainWindow : Window
     {
         ClearPendingOriginalPartial();
         ClearPendingBilingualPair();
-        _originalResourceKey = null;
-        _translationResourceKey = null;
+        _latestOriginalText = null;
+        _latestTranslationText = null;
         _subtitleBarPresenter.Clear();
         SubtitleView.ClearAll();
     }
@@ -856,7 +856,7 @@ public partial class MainWindow : Window
             StateDot.Fill = new SolidColorBrush(Color.FromRgb(245, 190, 60));
             return;
         }
-        var (titleKey2, stateDetailKey, dotColor2) = _backendState switch
+        var (stateTitleKey, stateDetailKey, stateDotColor) = _backendState switch
         {
             BackendSessionState.Connected or BackendSessionState.Recognizing
                 or BackendSessionState.ActiveCapturing or BackendSessionState.Finalizing
@@ -871,11 +871,11 @@ public partial class MainWindow : Window
                 => ("OverlayStatusFailed", "UnsupportedOfficialSpeechLanguage", Color.FromRgb(239, 86, 105)),
             _ => ("OverlayStatusPaused", "RecognitionPaused", Color.FromRgb(148, 163, 184))
         };
-        var detailKey2 = _backendMessageKey ?? stateDetailKey;
-        StateText.Text = LocalizationService.Get(titleKey2);
-        StateText.ToolTip = LocalizationService.Get(detailKey2);
-        StateDot.ToolTip = LocalizationService.Get(detailKey2);
-        StateDot.Fill = new SolidColorBrush(dotColor2);
+        var toolTipKey = _backendMessageKey ?? stateDetailKey;
+        StateText.Text = LocalizationService.Get(stateTitleKey);
+        StateText.ToolTip = LocalizationService.Get(toolTipKey);
+        StateDot.ToolTip = LocalizationService.Get(toolTipKey);
+        StateDot.Fill = new SolidColorBrush(stateDotColor);
     }
 
     private void OnOverlayMouseEnter(object sender, MouseEventArgs e)
