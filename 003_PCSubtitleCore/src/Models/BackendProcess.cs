@@ -67,9 +67,9 @@ public sealed record BackendSubtitleEvent(
 
     /// <summary>
     /// Source text captured
-    /// <b>explicitly</b> by the backend projector for translation requests. This
+    /// <b>explicitly</b> by the backend event parser for translation requests. This
     /// is NOT "whatever source happened to be rendered" - see
-    /// <c>BackendStateProjector.BuildEventFromState</c> for the exact rule.
+    /// <c>BackendSubtitleEventParser.Parse</c> for the exact rule.
     /// </summary>
     public string TranslationSourceText { get; init; }
 
