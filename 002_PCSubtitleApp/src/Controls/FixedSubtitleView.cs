@@ -90,7 +90,7 @@ internal sealed class FixedSubtitleView : FrameworkElement
         // changed. The final visual state of the exit stays as it is.
         if (_exitAnimationActive)
         {
-            // 退出中的组已不可交互；晚到显示帧不能推翻视觉终态，也不得删除另一剧情的文本。
+            // 退出中的组已不可交互；晚到显示帧不能推翻视觉终态，也不得删除另一组的文本。
             Interlocked.Increment(ref _exitAnimationTransformResetEarly);
             return;
         }
