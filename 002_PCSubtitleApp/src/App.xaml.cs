@@ -58,7 +58,7 @@ public partial class App : System.Windows.Application
     private readonly List<PendingSubtitle> _pendingSubtitles = [];
     private readonly SubtitlePresentationPacer _subtitlePacer = new();
     private readonly SubtitleCorrelationTracker _subtitleCorrelationTracker = new();
-    private readonly DispatcherTimer _subtitlePresentationTimer = new() { Interval = TimeSpan.FromMilliseconds(100) };
+    private readonly DispatcherTimer _subtitlePresentationTimer = new() { Interval = TimeSpan.FromMilliseconds(SubtitlePresentationPacer.TickMilliseconds) };
     private readonly DispatcherTimer _subtitleDiagnosticsTimer = new() { Interval = TimeSpan.FromSeconds(30) };
     private bool _subtitleDispatchScheduled;
     private volatile bool _userPaused;
