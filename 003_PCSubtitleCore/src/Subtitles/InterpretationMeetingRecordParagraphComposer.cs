@@ -107,7 +107,7 @@ public static class InterpretationMeetingRecordParagraphComposer
     {
         var text = new StringBuilder();
         var confirmedLength = 0;
-        var observedFinalState = false;
+        var seenInProgressEntry = false;
         var hasContent = false;
 
         foreach (var entry in entries)
@@ -132,7 +132,7 @@ public static class InterpretationMeetingRecordParagraphComposer
             var payloadStart = text.Length;
 
             text.Append(addition);
-            if (!observedFinalState)
+            if (!seenInProgressEntry)
             {
                 if (finalSelector(entry))
                 {
@@ -152,7 +152,7 @@ public static class InterpretationMeetingRecordParagraphComposer
                         : payloadStart + payloadConfirmed;
                     // After the first in-progress entry the confirmed length
                     // no longer advances.
-                    observedFinalState = true;
+                    seenInProgressEntry = true;
                 }
             }
         }
@@ -161,7 +161,7 @@ public static class InterpretationMeetingRecordParagraphComposer
         return new ComposedTrack(
             text.ToString(),
             confirmedLength,
-            hasContent && !observedFinalState);
+            hasContent && !seenInProgressEntry);
     }
 
     private static int BoundaryOverlapLength(StringBuilder existing, string next)

@@ -282,7 +282,7 @@ public sealed class SubtitleBarPresenterState
 
         var segment = SegmentKey(value, writer);
         var tokens = Tokenize(visibleSource);
-        var rawTokens = tokens.Select(HashToken).ToArray();
+        var tokenHashes = tokens.Select(HashToken).ToArray();
         _partials.TryGetValue(writer, out var old);
         var oldRaw = old?.RawTokens ?? [];
         var oldUi = old?.UiTokens ?? [];
@@ -330,10 +330,10 @@ public sealed class SubtitleBarPresenterState
 
         // The dedupe key hashes the visible text. The same final text in the same segment for the
         // same writer is accepted once.
-        var text = $"{writer}:{segment}:{HashToken(visibleSource)}";
+        var finalKey = $"{writer}:{segment}:{HashToken(visibleSource)}";
         if (value.IsFinal)
         {
-            if (!_committedFinals.Add(text))
+            if (!_committedFinals.Add(finalKey))
             {
                 _duplicateFinalsIgnored++;
                 return null;
@@ -359,7 +359,7 @@ public sealed class SubtitleBarPresenterState
             value.DiagnosticSequence,
             value.StateReceivedAt,
             tokens.Count,
-            rawTokens,
+            tokenHashes,
             rawCommon,
             rawRollback,
             uiRollback,
@@ -420,10 +420,10 @@ public sealed class SubtitleBarPresenterState
         if (sameSegment) _bilingualPairRevision++;
         // The separator keeps the boundary between source and translation in the hash. "ab"+"c"
         // and "a"+"bc" therefore give different keys.
-        var text = $"{writer}:{segment}:{HashToken(source + "\u001f" + translation)}";
+        var finalKey = $"{writer}:{segment}:{HashToken(source + "\u001f" + translation)}";
         if (value.IsFinal)
         {
-            if (!_committedFinals.Add(text))
+            if (!_committedFinals.Add(finalKey))
             {
                 _duplicateFinalsIgnored++;
                 return null;
@@ -503,10 +503,10 @@ public sealed class SubtitleBarPresenterState
         var uiRollback = Math.Max(0, oldUi.Count - uiCommon);
         _rawRollbackTokens += rawRollback;
         _uiRollbackTokens += uiRollback;
-        var text = $"{writer}:{segment}:{HashToken(source)}";
+        var finalKey = $"{writer}:{segment}:{HashToken(source)}";
         if (value.IsFinal)
         {
-            if (!_committedFinals.Add(text))
+            if (!_committedFinals.Add(finalKey))
             {
                 _duplicateFinalsIgnored++;
                 return null;
