@@ -60,7 +60,7 @@ public sealed record BackendSubtitleEvent(
 
     /// <summary>
     /// Hex correlation hash of a well-formed protocol event's
-    /// identity tuple (kind/text/final/seq/ts), for the compare reporter. Never a raw
+    /// identity tuple (kind/text/final/seq/ts). Never a raw
     /// tuple, and never a protocol identity.
     /// </summary>
     public string ProtocolCorrelationHash { get; init; }
@@ -91,7 +91,7 @@ public sealed record BackendSubtitleEvent(
 
     /// <summary>
     /// True only when this raw tick is a protocol-final source kind or a translation on
-    /// the release path. Must NOT be derived from SubtitleRenderPolicy.
+    /// the release path.
     /// </summary>
     public bool IsFinalPresentationStage { get; init; }
 }

@@ -26,7 +26,7 @@ public sealed record BrandingSettings
     public string CompanyName { get; init; } = "";
 
     /// <summary>
-    /// 企业 Logo 水印图的相对文件名，如 watermark.png。
+    /// 企业 Logo 水印图的相对文件名，如 logo.png。
     /// </summary>
     public string? LogoFileName { get; init; }
 
@@ -41,7 +41,7 @@ public sealed record BrandingSettings
     public bool IsBackgroundImageEnabled { get; init; }
 
     /// <summary>
-    /// 用户自定义背景图片相对文件名，如 background.png、background.jpg。
+    /// 用户自定义背景图片相对文件名，如 background.jpg。
     /// </summary>
     public string? BackgroundImageFileName { get; init; }
 

@@ -51,7 +51,7 @@ public sealed class InterpretationMeetingRecordPartialStabilizer
             return Math.Min(state.StableLength, text.Length);
         var candidate = GraphemePrefixLength(state.LastText, text);
         // Stable length shrinks at once when the text is revised below it, and otherwise grows
-        // only to a prefix seen in two successive updates: after "ab", "abc", "abd" the common
+        // only to a prefix seen in two successive updates: after "今天", "今天我", "今天你" the common
         // prefix is 2 then 2, so stable becomes 2.
         var stable = candidate < state.StableLength
             ? candidate
