@@ -1495,7 +1495,7 @@ public partial class App : System.Windows.Application
                     $"Failure={messageKey};Type={exception.GetType().Name};HResult=0x{exception.HResult:X8}.",
                     null);
                 await DisposeBackendSessionAsync();
-                _trayIcon?.Minimize();
+                _trayIcon?.CloseMenu();
                 OverlayWindow.UpdateBackendFailure(messageKey);
                 InterpretationWindow.UpdateBackendFailure(messageKey);
                 _backendSessionState = BackendSessionState.Failed;

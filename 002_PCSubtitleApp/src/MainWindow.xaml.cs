@@ -77,13 +77,13 @@ public partial class MainWindow : Window
                 diagnostic.VisibleAt);
             OnSubtitleViewRendered(diagnostic);
             // In bilingual mode a render where exactly one of the two rows has text is recorded as
-            // cross-ready: a one-sided render, and so a skew between the pair's two rows.
+            // one-sided, and so as a skew between the pair's two rows.
             var visualCounts = CurrentVisualLineCounts();
             if (_subtitleBarPresenter.Mode == SubtitleDisplayMode.OriginalAndTranslation)
             {
-                var crossReady = (visualCounts.OriginalLines == 0)
+                var oneSided = (visualCounts.OriginalLines == 0)
                     != (visualCounts.TranslationLines == 0);
-                _subtitleBarPresenter.RecordBilingualRender(crossReady, crossReady);
+                _subtitleBarPresenter.RecordBilingualRender(oneSided, oneSided);
             }
             ((App)Application.Current).RecordSubtitleBarRendered(
                 diagnostic,
@@ -103,8 +103,8 @@ public partial class MainWindow : Window
         var previousTop = Top;
         var appearance = settings.Appearance;
         var effectiveDisplayMode = SubtitleDisplayPolicy.EffectiveMode(settings);
-        // Keys for the side no longer shown are cleared so stale text is not kept for a hidden
-        // row.
+        // The latest text for the side no longer shown is cleared so stale text is not kept for a
+        // hidden row.
         if (effectiveDisplayMode == SubtitleDisplayMode.TranslationOnly)
         {
             _latestOriginalText = null;
@@ -141,8 +141,8 @@ public partial class MainWindow : Window
             effectiveDisplayMode);
         // Pending partials and pairs belong to the old mode; they are dropped before switching so
         // none are applied under the new mode.
-        var endedModeTransaction = _subtitleBarPresenter.Mode != effectiveDisplayMode;
-        if (endedModeTransaction)
+        var modeChanged = _subtitleBarPresenter.Mode != effectiveDisplayMode;
+        if (modeChanged)
         {
             ClearPendingOriginalPartial();
             ClearPendingBilingualPair();
