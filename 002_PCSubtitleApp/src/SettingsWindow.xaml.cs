@@ -261,7 +261,7 @@ public partial class SettingsWindow : Window
 
     /// <summary>
     /// A server address is saved when the field is left or Enter is pressed, and only if it is
-    /// valid or empty, because an invalid address would be saved as empty.
+    /// valid or empty.
     /// </summary>
     private void OnServerTextCommitted(object sender, RoutedEventArgs e)
     {
